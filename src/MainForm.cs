@@ -336,7 +336,7 @@ namespace IXVETRA
                 ScanRequested = false;
 
                 // scan unless suppressed
-                if (!this.suppressscan)
+                if (!this.suppressscan && NotInScan)
                 {
                     ScanForVulnerableFiles();
                 }
@@ -379,7 +379,7 @@ namespace IXVETRA
 				ScanRequested = false;
 				
 				// scan unless suppressed
-				if(!this.suppressscan)
+				if(!this.suppressscan && NotInScan)
 					ScanForVulnerableFiles();
 			}
 			return;
@@ -697,7 +697,7 @@ namespace IXVETRA
 			RegistryKey subkey16 = key16.OpenSubKey("Software\\IXVETRA3.0", false);
 			object dfregvalue = subkey16.GetValue("DefaultFolder");
 			string df = Decode((string)dfregvalue);
-			if (string.IsNullOrEmpty(df)) df = root + "\\My Vault\\My WatchFolder";
+			if (string.IsNullOrEmpty(df)) df = Path.Combine(root, "My Vault", "My WatchFolder");
 
 			if (traces) et.Trace(indent, df,
 							"DefaultFolder setting from registry");

@@ -233,14 +233,14 @@ namespace IXVETRA
                     else
                     {
                         // sln="drive:\dir1\dir2\dir3\file.ext" we want the "\file.ext" split like c#.NET 1.1 split but over 2 chars "\\"
-                        string testpath = (myresult.Replace('|', '\\'));
+                        string testpath = (myresult.Replace('|', Path.DirectorySeparatorChar));
                         if (traces)
                             et.Trace(indent, testpath, "is the path to test");
                         testpath = testpath.Remove(0, defaultfolder.Length + 1);
 
                         if (traces)
                             et.Trace(indent, testpath, "is the WF trimmed path ");
-                        int y = testpath.IndexOf('\\');
+                        int y = testpath.IndexOf(Path.DirectorySeparatorChar);
                         string rootlevelfolder;
 
                         if (y > 0)
@@ -481,7 +481,7 @@ namespace IXVETRA
                             }
                             AuditFile.MakeAuditEntry("lockedToolStripMenuItem_Click", "Password provided to open file", tempfile, traces);
                             UnLockAFile(tempfile);
-                            string opendoc = defaultfolder.ToString() + "\\" + unencryptedfilename;
+                            string opendoc = Path.Combine(defaultfolder.ToString(), unencryptedfilename);
                             if (File.Exists(opendoc))
                             {
                                 try
@@ -577,22 +577,22 @@ namespace IXVETRA
                 string smallportion = trimfilename.ToUpper();   // make sure we do a fair compare!!!
                 if (TripleDES)
                 {
-                    defaultvaultdir = root + "\\My Vault\\TripleDESVault";
-                    defaultworkdir = root + "\\My Vault\\TripleDESVault\\~work";
-                    defaultfavdir = root + "\\My Vault\\TripleDESVault\\fav";
+                    defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+                    defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+                    defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
                 }
                 else
                 {
-                    defaultvaultdir = root + "\\My Vault\\AESVault";
-                    defaultworkdir = root + "\\My Vault\\AESVault\\~work";
-                    defaultfavdir = root + "\\My Vault\\AESVault\\fav";
+                    defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+                    defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+                    defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
                 }
 
                 // see if the user wants a custom vault named for the file extenstion...
                 string customdir;
                 if ((smallportion == ".DB") && (ckboxvals.Substring(5, 1) == "1"))
                 {
-                    customdir = defaultvaultdir.ToString() + "\\DATABASE";
+                    customdir = Path.Combine(defaultvaultdir.ToString(), "DATABASE");
 
                     if (Directory.Exists(customdir))
                         return 6;
@@ -605,7 +605,7 @@ namespace IXVETRA
                 else
                     if ((smallportion == ".PL") && (ckboxvals.Substring(8, 1) == "1"))
                     {
-                        customdir = defaultvaultdir.ToString() + "\\WEBFILES";
+                        customdir = Path.Combine(defaultvaultdir.ToString(), "WEBFILES");
 
                         if (Directory.Exists(customdir))
                             return 7;
@@ -625,7 +625,7 @@ namespace IXVETRA
                             ((smallportion == ".PP") && (ckboxvals.Substring(9, 1) == "1")) || ((smallportion == ".ASP") && (ckboxvals.Substring(9, 1) == "1")) ||
                             ((smallportion == ".CS") && (ckboxvals.Substring(9, 1) == "1")))
                         {
-                            customdir = defaultvaultdir.ToString() + "\\SOURCE_SCRIPT";
+                            customdir = Path.Combine(defaultvaultdir.ToString(), "SOURCE_SCRIPT");
 
                             if (Directory.Exists(customdir))
                                 return 10;
@@ -644,7 +644,7 @@ namespace IXVETRA
                             // try the user custom first...
                             if (userchecklist.Contains(smallportion))
                             {
-                                destination = defaultvaultdir.ToString() + "\\USERCUSTOM";
+                                destination = Path.Combine(defaultvaultdir.ToString(), "USERCUSTOM");
                                 if (Directory.Exists(destination))
                                     return 11;
                                 else
@@ -657,7 +657,7 @@ namespace IXVETRA
                                 if (worddocfilestring.Contains(smallportion))
                                 {
                                     filetypeID = 1;   // decode return value
-                                    destination = defaultvaultdir.ToString() + "\\WORDDOCS";
+                                    destination = Path.Combine(defaultvaultdir.ToString(), "WORDDOCS");
                                     if (Directory.Exists(destination))
                                         return filetypeID;   // simply return the vault id, 1
                                 }
@@ -665,7 +665,7 @@ namespace IXVETRA
                                     if ((spreadsheetstring.Contains(smallportion)) && (smallportion != ".CS"))
                                     {
                                         filetypeID = 2;
-                                        destination = defaultvaultdir.ToString() + "\\SPREADSHEET";
+                                        destination = Path.Combine(defaultvaultdir.ToString(), "SPREADSHEET");
                                         if (Directory.Exists(destination))
                                             return filetypeID;   // simply return the vault id, 2
                                     }
@@ -673,7 +673,7 @@ namespace IXVETRA
                                         if (presentationstring.Contains(smallportion))
                                         {
                                             filetypeID = 3;
-                                            destination = defaultvaultdir.ToString() + "\\PRESENTATION";
+                                            destination = Path.Combine(defaultvaultdir.ToString(), "PRESENTATION");
                                             if (Directory.Exists(destination))
                                                 return filetypeID;   // simply return the vault id, 3
                                         }
@@ -681,7 +681,7 @@ namespace IXVETRA
                                             if (textfilestring.Contains(smallportion))
                                             {
                                                 filetypeID = 4;
-                                                destination = defaultvaultdir.ToString() + "\\TEXTFILES";
+                                                destination = Path.Combine(defaultvaultdir.ToString(), "TEXTFILES");
                                                 if (Directory.Exists(destination))
                                                     return filetypeID;   // simply return the vault id, 4
                                             }
@@ -689,7 +689,7 @@ namespace IXVETRA
                                                 if (mediafilestring.Contains(smallportion))
                                                 {
                                                     filetypeID = 5;
-                                                    destination = defaultvaultdir.ToString() + "\\MEDIA";
+                                                    destination = Path.Combine(defaultvaultdir.ToString(), "MEDIA");
                                                     if (Directory.Exists(destination))
                                                         return filetypeID;   // simply return the vault id, 5
                                                 }
@@ -697,7 +697,7 @@ namespace IXVETRA
                                                     if (databasefilestring.Contains(smallportion))
                                                     {
                                                         filetypeID = 6;
-                                                        destination = defaultvaultdir.ToString() + "\\DATABASE";
+                                                        destination = Path.Combine(defaultvaultdir.ToString(), "DATABASE");
                                                         if (Directory.Exists(destination))
                                                             return filetypeID;   // simply return the vault id, 6
                                                     }
@@ -705,7 +705,7 @@ namespace IXVETRA
                                                         if (webpagefilestring.Contains(smallportion))
                                                         {
                                                             filetypeID = 7;
-                                                            destination = defaultvaultdir.ToString() + "\\WEBFILES";
+                                                            destination = Path.Combine(defaultvaultdir.ToString(), "WEBFILES");
                                                             if (Directory.Exists(destination))
                                                                 return filetypeID;   // simply return the vault id, 7
                                                         }
@@ -713,7 +713,7 @@ namespace IXVETRA
                                                             if (cadfilestring.Contains(smallportion))
                                                             {
                                                                 filetypeID = 8;
-                                                                destination = defaultvaultdir.ToString() + "\\CADDOCS";
+                                                                destination = Path.Combine(defaultvaultdir.ToString(), "CADDOCS");
                                                                 if (Directory.Exists(destination))
                                                                     return filetypeID;   // simply return the vault id, 8
                                                             }
@@ -721,7 +721,7 @@ namespace IXVETRA
                                                                 if (archivefilestring.Contains(smallportion))
                                                                 {
                                                                     filetypeID = 9;
-                                                                    destination = defaultvaultdir.ToString() + "\\ARCHIVE";
+                                                                    destination = Path.Combine(defaultvaultdir.ToString(), "ARCHIVE");
                                                                     if (Directory.Exists(destination))
                                                                         return filetypeID;   // simply return the vault id, 9
                                                                 }
@@ -729,7 +729,7 @@ namespace IXVETRA
                                                                     if (sourceandscriptstring.Contains(smallportion))
                                                                     {
                                                                         filetypeID = 10;
-                                                                        destination = defaultvaultdir.ToString() + "\\SOURCE_SCRIPT";
+                                                                        destination = Path.Combine(defaultvaultdir.ToString(), "SOURCE_SCRIPT");
                                                                         if (Directory.Exists(destination))
                                                                             return filetypeID;   // simply return the vault id, 10
                                                                     }

@@ -174,7 +174,7 @@ namespace IXVETRA
             if (this.traces)
                 this.et.Trace("Lock2Send", "back from EncryptFile call");
 
-            int fileNameStart = this.encryptedfilename.LastIndexOf('\\') + 1;
+            int fileNameStart = this.encryptedfilename.LastIndexOf(Path.DirectorySeparatorChar) + 1;
             string fileName = this.encryptedfilename.Substring(fileNameStart);
             if (this.traces)
                 this.et.Trace(this.indent, "Lock2Send, outfile is:", fileName);
@@ -182,19 +182,19 @@ namespace IXVETRA
             this.TripleDES = previousTripleDES;
             if (this.TripleDES)
             {
-                defaultvaultdir = root + @"\My Vault\TripleDESVault";
-                this.defaultworkdir = root + @"\My Vault\TripleDESVault\~work";
-                this.defaultfavdir = root + @"\My Vault\TripleDESVault\fav";
+                defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+                this.defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+                this.defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
             }
             else
             {
-                defaultvaultdir = root + @"\My Vault\AESVault";
-                this.defaultworkdir = root + @"\My Vault\AESVault\~work";
-                this.defaultfavdir = root + @"\My Vault\AESVault\fav";
+                defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+                this.defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+                this.defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
             }
 
             this.newpath.Remove(0, this.newpath.Length);
-            this.newpath.Append(this.defaultworkdir + "\\");
+            this.newpath.Append(this.defaultworkdir + Path.DirectorySeparatorChar);
             this.newpath.Append(fileName);
             this.newpath.Append(".cry3");
             if (this.traces)

@@ -50,7 +50,7 @@ namespace IXVETRA {
 			if (string.IsNullOrEmpty(ciphertext))	return null;
 			string plaintext2=ciphertext;
 			string passPhrase = DeviceID;
-			string saltValue = "HyperVault";
+			string saltValue = "JalveVo";
 			string hashAlgorithm = "SHA1";
 			int passwordIterations = 2;
 			string initVector = "fafafafafafafafa";

@@ -63,7 +63,7 @@ namespace IXVETRA
 				
 					if(cusfiletypes.Contains(eUstring))
 					{
-						fullFolderName = defaultfolder.ToString() + "\\USERCUSTOM";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "USERCUSTOM");
 						if(Directory.Exists(fullFolderName) )
 						{
 							return 11;
@@ -78,7 +78,7 @@ namespace IXVETRA
 					if(worddocfilestring.Contains(eUstring))
 					{
 						hsdFolder = 1;
-						fullFolderName = defaultfolder.ToString() + "\\WORDDOCS";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "WORDDOCS");
 						
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -88,7 +88,7 @@ namespace IXVETRA
 					else if(spreadsheetstring.Contains(eUstring) && eUstring != ".CS")
 					{
 						hsdFolder = 2;
-						fullFolderName = defaultfolder.ToString() + "\\SPREADSHEET";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "SPREADSHEET");
 						
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -99,7 +99,7 @@ namespace IXVETRA
 					else if(presentationstring.Contains(eUstring))
 					{
 						hsdFolder = 3;
-						fullFolderName = defaultfolder.ToString() + "\\PRESENTATION";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "PRESENTATION");
 						
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -109,7 +109,7 @@ namespace IXVETRA
 					else if(textfilestring.Contains(eUstring))
 					{
 						hsdFolder = 4;
-						fullFolderName = defaultfolder.ToString() + "\\TEXTFILES";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "TEXTFILES");
 						
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -119,7 +119,7 @@ namespace IXVETRA
 					else if(mediafilestring.Contains(eUstring))
 					{
 						hsdFolder = 5;
-						fullFolderName = defaultfolder.ToString() + "\\MEDIA";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "MEDIA");
 						
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -129,7 +129,7 @@ namespace IXVETRA
 					else if(databasefilestring.Contains(eUstring))
 					{
 						hsdFolder = 6;
-						fullFolderName = defaultfolder.ToString() + "\\DATABASE";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "DATABASE");
 
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -139,7 +139,7 @@ namespace IXVETRA
 					else if(webpagefilestring.Contains(eUstring))
 					{
 						hsdFolder = 7;
-						fullFolderName = defaultfolder.ToString() + "\\WEBFILES";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "WEBFILES");
 						
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -149,7 +149,7 @@ namespace IXVETRA
 					else if(cadfilestring.Contains(eUstring))
 					{
 						hsdFolder = 8;
-						fullFolderName = defaultfolder.ToString() + "\\CADDOCS";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "CADDOCS");
 						
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -159,7 +159,7 @@ namespace IXVETRA
 					else if(archivefilestring.Contains(eUstring))
 					{
 						hsdFolder = 9;
-						fullFolderName = defaultfolder.ToString() + "\\ARCHIVE";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "ARCHIVE");
 						
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -169,7 +169,7 @@ namespace IXVETRA
 					else if(sourceandscriptstring.Contains(eUstring))
 					{
 						hsdFolder = 10;
-						fullFolderName = defaultfolder.ToString() + "\\SOURCE_SCRIPT";
+						fullFolderName = Path.Combine(defaultfolder.ToString(), "SOURCE_SCRIPT");
 						
 						if(Directory.Exists(fullFolderName) )
 						{
@@ -461,9 +461,9 @@ namespace IXVETRA
 			int foldnum = 0;
 			int dotpos = 0;
 			
-			while(unencryptedfilename.IndexOf(@"\", dotpos) !=-1)
+			while(unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, dotpos) !=-1)
 			{
-				foldnum = unencryptedfilename.IndexOf(@"\", dotpos);
+				foldnum = unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, dotpos);
 				dotpos = foldnum +1;
 			}
 			string foutput = unencryptedfilename.Substring(foldnum+1);
@@ -479,9 +479,9 @@ namespace IXVETRA
 			int foldnum = 0;
 			int dotpos = 0;
 			
-			while(encryptedfilename.IndexOf(@"\", dotpos) !=-1)
+			while(encryptedfilename.IndexOf(Path.DirectorySeparatorChar, dotpos) !=-1)
 			{
-				foldnum = encryptedfilename.IndexOf(@"\", dotpos);
+				foldnum = encryptedfilename.IndexOf(Path.DirectorySeparatorChar, dotpos);
 				dotpos = foldnum +1;
 			}
 

@@ -63,9 +63,9 @@ namespace IXVETRA {
         private Audit AuditFile;
         private string startupMutexError;
 
-        private string defaultworkdir = defaultvaultdir + @"\~work";
-        private string defaultTripleDESworkdir = defaultTripleDESVaultdir + @"\~work";
-        private string defaultfavdir = defaultvaultdir + @"\fav";
+        private string defaultworkdir = Path.Combine(defaultvaultdir, "~work");
+        private string defaultTripleDESworkdir = Path.Combine(defaultTripleDESVaultdir, "~work");
+        private string defaultfavdir = Path.Combine(defaultvaultdir, "fav");
         //
 
         public bool traces = false;
@@ -87,9 +87,9 @@ namespace IXVETRA {
         private bool suppressscan = false;
         private int FilesAtRisk = 0;
         private int PasswordTimerInterval = 5;
-        private string tracelogpath = defaultdatadir + @"\trace.log";
-        private string auditlogpath = defaultdatadir + @"\audit.xml";
-        private string keyringpath = defaultdatadir + @"\KeyRing.txt";
+        private string tracelogpath = Path.Combine(defaultdatadir, "trace.log");
+        private string auditlogpath = Path.Combine(defaultdatadir, "audit.xml");
+        private string keyringpath = Path.Combine(defaultdatadir, "KeyRing.txt");
         private ArrayList HasBeenNotified = new ArrayList(100);
         private CheckedListBox MainWatchList = new CheckedListBox();
         private CheckedListBox FavoritesList = new CheckedListBox();
@@ -183,7 +183,7 @@ namespace IXVETRA {
             EnvOK = CheckIXVETRAEnv();
             if( !EnvOK ) {
                 MessageBox.Show("There was a problem creating the application environment. Exiting now.", "Error", MessageBoxButtons.OK);
-                Application.Exit();
+                Environment.Exit(0);
             }
 
             //
@@ -204,7 +204,7 @@ namespace IXVETRA {
 
             // startup file watcher on desired folder
             defaultfolder.Remove(0, defaultfolder.Length);
-            defaultfolder.Append(root + @"\My Vault\My WatchFolder");
+            defaultfolder.Append(Path.Combine(root, "My Vault", "My WatchFolder"));
             if( traces )
                 et.Trace(indent, "Default folder set to", defaultfolder.ToString());
 
@@ -214,6 +214,7 @@ namespace IXVETRA {
                 et.Trace(indent, "Starting", this.Text);
 
             string ProcessorID = "";
+            try {
             ManagementClass mc = new ManagementClass("Win32_Processor");
             ManagementObjectCollection moc = mc.GetInstances();
             foreach( ManagementObject mo in moc ) {
@@ -223,8 +224,13 @@ namespace IXVETRA {
                     break;                  // only report ProcessorID of first CPU in PC
                 }
             }
+            }
+            catch( Exception ex ) {         // no WMI here (Mono): fall through to the fallback
+                if( traces )
+                    et.Trace(indent, "Device ID lookup failed", ex.Message.ToString(), WARNING);
+            }
             // use this if we can not discover one
-            if( string.IsNullOrEmpty(ProcessorID) ) ProcessorID = "F0F0F0F0F0F0F0F0"; else DeviceID = ProcessorID;
+            if( string.IsNullOrEmpty(ProcessorID) ) ProcessorID = "F0F1F2F3F4F5F6F7"; DeviceID = ProcessorID;
 
             // trace diagnostics for program development
             if( traces )
@@ -246,6 +252,7 @@ namespace IXVETRA {
             // Setup dragdrop for the form image -----
             this.AllowDrop = true;
             this.DragDrop += new DragEventHandler(Form1_DragDrop);
+            this.DoubleClick += new EventHandler(ShowtheWF);
             if( traces )
                 et.Trace(indent, "DragDrop setup", "call successful");
 
@@ -277,7 +284,7 @@ namespace IXVETRA {
                 // ----------------------------------------------------------------
                 // call the configuration dialog class - preset to My Vault/My WatchFolder
                 // ----------------------------------------------------------------
-                Configuration cd = new Configuration(traces, debugflag, root + @"\My Vault\My WatchFolder");
+                Configuration cd = new Configuration(traces, debugflag, Path.Combine(root, "My Vault", "My WatchFolder"));
                 load_response = cd.ShowDialog();
                 if( load_response == DialogResult.OK ) {
                     if( traces )
@@ -295,7 +302,7 @@ namespace IXVETRA {
                     if( traces )
                         et.Trace("Oh Shit!", "Settings call CANCELLED in initial setup call to configuration class.");
                     MessageBox.Show("Settings were not set.  Program will exit.", "Failed to establish program settings.", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    Application.Exit();
+                    Environment.Exit(0);
                 }
             }
             else {
@@ -329,9 +336,11 @@ namespace IXVETRA {
             // define folder watcher events
             MyFileWatcher.Renamed += new RenamedEventHandler(OnRenamed);
             MyFileWatcher.Changed += new FileSystemEventHandler(OnChanged);
-            MyFileWatcher.Created += new FileSystemEventHandler(OnChanged);
-            MyFileWatcher.Deleted += new FileSystemEventHandler(OnChanged);
+            MyFileWatcher.Created += new FileSystemEventHandler(OnCreated);
+            MyFileWatcher.Deleted += new FileSystemEventHandler(OnDeleted);
             MyFileWatcher.IncludeSubdirectories = true;
+            MyFileWatcher.SynchronizingObject = this;   // its events scan on the form's thread, not beside it
+            CreateHandle();
             MyFileWatcher.EnableRaisingEvents = true;
 
             // for vault checking
@@ -398,7 +407,7 @@ namespace IXVETRA {
                             et.Trace("Forced EXIT", "Product license key failed validation and/or was expired");
                         this.exitToolStripMenuItem.PerformClick();
                         this.Close();
-                        Application.Exit();
+                        Environment.Exit(0);
                     }
                 }
                 else {
@@ -407,12 +416,63 @@ namespace IXVETRA {
                         et.Trace("Forced EXIT", "Product license has expired");
                     this.exitToolStripMenuItem.PerformClick();
                     this.Close();
-                    Application.Exit();
+                    Environment.Exit(0);
                 }
             }
             // done with startup constructor routine
             if( traces ) et.Trace("IXVETRA 3.0 initialization", "completed.");
         }    // THE END - OF - FORM1 Constructor function
+
+        // creates the program's folders when they are missing: false when that cannot be done
+        private bool CheckIXVETRAEnv() {
+            try {
+                foreach( string vault in new string[] { Path.Combine(defaultpgmdir, "AESVault"), defaultTripleDESVaultdir } ) {
+                    Directory.CreateDirectory(Path.Combine(vault, "~work"));
+                    Directory.CreateDirectory(Path.Combine(vault, "fav"));
+                }
+                Directory.CreateDirectory(defaultdatadir);
+                Directory.CreateDirectory(defaultstartupdir);
+                return true;
+            }
+            catch( Exception ex ) {
+                if( traces )
+                    et.Trace("CheckIXVETRAEnv", ex.Message.ToString(), ERROR);
+                return false;
+            }
+        }
+
+        private void exitTSMI_Click(object sender, EventArgs e) {
+            if( traces )
+                et.Trace("exitTSMI_Click", "module entry");
+            // lock whatever is at risk before leaving, unless this exit is forced
+            if( AutoLock && !ForcedExit ) {
+                ScanForVulnerableFiles();
+                secureItemsAtRiskToolStripMenuItem_Click(sender, e);
+            }
+            RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\IXVETRA3.0");
+            key.SetValue("LastXY", this.Top.ToString() + "," + this.Left.ToString());
+            AuditFile.MakeAuditEntry("PROGRAM EXIT", ForcedExit ? "Forced exit" : "Exit requested by user", Environment.UserName.ToString(), traces);
+            notifyIcon1.Visible = false;
+            Application.Exit();
+        }
+
+        // the icon window has no border: drag it with the left button
+        private void Form1_MouseDown(object sender, MouseEventArgs e) {
+            if( e.Button == MouseButtons.Left )
+                lastPoint = new System.Drawing.Point(e.X, e.Y);
+        }
+
+        private void Form1_MouseMove(object sender, MouseEventArgs e) {
+            if( e.Button == MouseButtons.Left ) {
+                this.Left += e.X - lastPoint.X;
+                this.Top += e.Y - lastPoint.Y;
+            }
+        }
+
+        private void MouseRightClickMenu(object sender, MouseEventArgs e) {
+            if( e.Button == MouseButtons.Right )
+                contextMenuStrip1.Show(Cursor.Position);
+        }
 
     }   // Class Form1
 

@@ -5,6 +5,7 @@ using System.Data;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
+using System.IO;
 using Microsoft.Win32;
 
 namespace IXVETRA
@@ -12,26 +13,12 @@ namespace IXVETRA
     public partial class Form1 : Form
     {
         #region Member variables
-        private string password;
-        private Audit AuditFile;
-        public bool traces;
-        public bool indent;
-        public bool TripleDES;
-        private bool ScanRequested;
-        private bool debugflag;
-        private bool suppressscan;
         private static string root = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-        private static string defaultpgmdir = root + "\\My Vault";
-        private static string defaultdatadir = root + "\\My Vault\\Data";
-        private static string defaultstartupdir = root + "\\My Vault\\My WatchFolder";
-        private static string defaultvaultdir = (defaultpgmdir + "\\AESVault");
-        private static string defaultTripleDESVaultdir = defaultpgmdir + "\\TripleDESVault";
-        private int FilesAtRisk;
-        private System.Text.StringBuilder IXVETRAPassword;
-        private System.Text.StringBuilder defaultfolder;
-        private string defaultworkdir;
-        private string defaultfavdir;
-        private ExternalTrace et;
+        private static string defaultpgmdir = Path.Combine(root, "My Vault");
+        private static string defaultdatadir = Path.Combine(root, "My Vault", "Data");
+        private static string defaultstartupdir = Path.Combine(root, "My Vault", "My WatchFolder");
+        private static string defaultvaultdir = Path.Combine(defaultpgmdir, "AESVault");
+        private static string defaultTripleDESVaultdir = Path.Combine(defaultpgmdir, "TripleDESVault");
         #endregion
         #region Check outlook settings
         private bool CheckOutlookSettings()
@@ -238,9 +225,9 @@ namespace IXVETRA
             defaultvaultdir.Remove(0, defaultvaultdir.Length);
             defaultworkdir.Remove(0, defaultworkdir.Length);
             defaultfavdir.Remove(0, defaultfavdir.Length);
-            defaultvaultdir = root + "\\My Vault\\TripleDESVault";
-            defaultworkdir = root + "\\My Vault\\TripleDESVault\\~work";
-            defaultfavdir = root + "\\My Vault\\TripleDESVault\\fav";
+            defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+            defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+            defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
             // now get list of 3des locked files
             System.Collections.ArrayList lockedfilenamelist = ScanForLockedFiles();
 
@@ -249,7 +236,7 @@ namespace IXVETRA
             //now process each of them
             System.Collections.IEnumerator myEnumerator = lockedfilenamelist.GetEnumerator();
             int counter = 0;
-            string tdwork = defaultfolder.ToString() + "\\TripleDES";
+            string tdwork = Path.Combine(defaultfolder.ToString(), "TripleDES");
             try
             {
                 System.IO.Directory.CreateDirectory(tdwork);
@@ -331,9 +318,9 @@ namespace IXVETRA
             defaultvaultdir.Remove(0, defaultvaultdir.Length);
             defaultworkdir.Remove(0, defaultworkdir.Length);
             defaultfavdir.Remove(0, defaultfavdir.Length);
-            defaultvaultdir = root + "\\My Vault\\AESVault";
-            defaultworkdir = root + "\\My Vault\\AESVault\\~work";
-            defaultfavdir = root + "\\My Vault\\AESVault\\fav";
+            defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+            defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+            defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
 
             // get list of AES locked files...
             System.Collections.ArrayList aeslockedfilenamelist = ScanForLockedFiles();
@@ -358,18 +345,18 @@ namespace IXVETRA
                 defaultvaultdir.Remove(0, defaultvaultdir.Length);
                 defaultworkdir.Remove(0, defaultworkdir.Length);
                 defaultfavdir.Remove(0, defaultfavdir.Length);
-                defaultvaultdir = root + "\\My Vault\\TripleDESVault";
-                defaultworkdir = root + "\\My Vault\\TripleDESVault\\~work";
-                defaultfavdir = root + "\\My Vault\\TripleDESVault\\fav";
+                defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+                defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+                defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
             }
             else
             {
                 defaultvaultdir.Remove(0, defaultvaultdir.Length);
                 defaultworkdir.Remove(0, defaultworkdir.Length);
                 defaultfavdir.Remove(0, defaultfavdir.Length);
-                defaultvaultdir = root + "\\My Vault\\AESVault";
-                defaultworkdir = root + "\\My Vault\\AESVault\\~work";
-                defaultfavdir = root + "\\My Vault\\AESVault\\fav";
+                defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+                defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+                defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
             }
             if (traces)
                 et.Trace("ChangePwdBtn_Click", "finished unlocking all files, now changing password...");
@@ -384,7 +371,7 @@ namespace IXVETRA
             System.Windows.Forms.MessageBox.Show("If you had files encrypted under both AES and 3DES modes, all of your files are now unprotected in your WatchFolder. TripleDES files will be placed in a TripleDES folder. We recommend you immediately encrypt all of your files. ", "PLEASE READ THIS NOTICE CAREFULLY", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 
             Microsoft.Win32.RegistryKey keyd = Microsoft.Win32.Registry.CurrentUser;
-            Microsoft.Win32.RegistryKey key = keyd.CreateSubKey("Software\\EVNEVIO.0");
+            Microsoft.Win32.RegistryKey key = keyd.CreateSubKey("Software\\IXVETRA3.0");
             key.SetValue("Password", Encode(IXVETRAPassword.ToString()));
         }
 
@@ -441,7 +428,7 @@ namespace IXVETRA
                 string pdtkey;
 
                 string signature = registerform.RegCode;
-                key = keyd.CreateSubKey("Software\\EVNEVIO.0");
+                key = keyd.CreateSubKey("Software\\IXVETRA3.0");
                 key.SetValue("ProductKey", Encode(signature));
                 if (traces)
                     et.Trace(indent, "Product key stored", signature);
@@ -454,7 +441,7 @@ namespace IXVETRA
                     et.Trace(indent, pdtkey, "registry stored values for Product Key");
 
                 Microsoft.Win32.RegistryKey keyd2 = Microsoft.Win32.Registry.CurrentUser;
-                Microsoft.Win32.RegistryKey key2 = keyd2.OpenSubKey("Software\\EVNEVIO.0", false);
+                Microsoft.Win32.RegistryKey key2 = keyd2.OpenSubKey("Software\\IXVETRA3.0", false);
 
                 object installdtetimeobj;
                 string instalddtetime;
@@ -462,7 +449,7 @@ namespace IXVETRA
                 instalddtetime = "";
                 instalddtetime = DateTime.Now.ToString();
                 keyd = Microsoft.Win32.Registry.CurrentUser;
-                key = keyd.CreateSubKey("Software\\EVNEVIO.0");
+                key = keyd.CreateSubKey("Software\\IXVETRA3.0");
                 key.SetValue("InstallDate", Encode(instalddtetime));
                 if (traces)
                     et.Trace(indent, "Product install date stored", instalddtetime);
@@ -478,7 +465,7 @@ namespace IXVETRA
                 string expdtetime = datetm;
 
                 keyd = Microsoft.Win32.Registry.CurrentUser;
-                key = keyd.CreateSubKey("Software\\EVNEVIO.0");
+                key = keyd.CreateSubKey("Software\\IXVETRA3.0");
 
                 key.SetValue("InstallExpiryDate", Encode(expdtetime));
 
@@ -520,30 +507,6 @@ namespace IXVETRA
             }
             base.Dispose(disposing);
         }
-        private System.Windows.Forms.ContextMenuStrip contextMenuStrip1;
-        private System.Windows.Forms.ToolStripMenuItem filesToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem settingsToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem issuesToReportToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem exitToolStripMenuItem;
-        private System.Windows.Forms.ToolStripMenuItem lockedToolStripMenuItem;
-        private System.Windows.Forms.ToolStripSeparator toolStripSeparator1;
-        private System.Windows.Forms.ToolStripMenuItem HidetoolStripMenuItem1;
-        private System.Windows.Forms.ToolStripMenuItem ShowtoolStripMenuItem1;
-        private System.Windows.Forms.ToolStripSeparator toolStripSeparator2;
-        private System.Windows.Forms.NotifyIcon notifyIcon1;
-        private System.Windows.Forms.Timer AtRiskTimer;
-        private System.ComponentModel.IContainer components;
-        private System.Windows.Forms.Timer PasswordTimer;
-        private System.Windows.Forms.ToolStripMenuItem secureItemsAtRiskToolStripMenuItem;
-        private ToolStripMenuItem sendSecureMessageToolStripMenuItem;
-        private ToolStripMenuItem decodeSecuredMessageToolStripMenuItem;
-        private ToolStripSeparator toolStripSeparator3;
-        private ToolStripMenuItem contactsKeyRingToolStripMenuItem;
-        private ToolStripMenuItem openWatchFolderInExplorerToolStripMenuItem;
-        private ToolStripMenuItem helpToolStripMenuItem;
-        private ToolStripMenuItem auditLogReviewToolStripMenuItem;
-        private ToolStripMenuItem aboutToolStripMenuItem;
-
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
@@ -628,7 +591,7 @@ namespace IXVETRA
             this.lockedToolStripMenuItem.Name = "lockedToolStripMenuItem";
             this.lockedToolStripMenuItem.Size = new System.Drawing.Size(207, 22);
             this.lockedToolStripMenuItem.Text = "Locked in My Vault";
-            this.lockedToolStripMenuItem.Click += new System.EventHandler(this.lockedToolStripMenuItem_Click);
+            this.lockedToolStripMenuItem.Click += new System.EventHandler(this.ShowVaultBtn_Click);
             // 
             // openWatchFolderInExplorerToolStripMenuItem
             // 
@@ -786,7 +749,7 @@ namespace IXVETRA
             this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseDown);
             this.MouseMove += new System.Windows.Forms.MouseEventHandler(this.Form1_MouseMove);
             this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.Form1_KeyDown);
-            this.DragOver += new System.Windows.Forms.DragEventHandler(this.Form1_DragDrop);
+            this.DragEnter += new System.Windows.Forms.DragEventHandler(this.Form1_DragEnter);
             this.contextMenuStrip1.ResumeLayout(false);
             this.ResumeLayout(false);
 

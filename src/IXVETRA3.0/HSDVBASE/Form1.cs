@@ -41,7 +41,7 @@ namespace IXVETRA
                         string[] subs = new string[2];
                         string gsnapvalues = gs84.GetShortNameAndPath(currentfilepath, traces);
                         subs = gsnapvalues.Split('|');
-                        string theourpath = defaultTripleDESworkdir + "\\" + subs[1];
+                        string theourpath = Path.Combine(defaultTripleDESworkdir, subs[1]);
 
                         // Don't process CRY0 challenges originating in WATCHFOLDER and dropped here
                         if (File.Exists(theourpath))
@@ -88,14 +88,14 @@ namespace IXVETRA
                             switch (theext)
                             {
                                 case ".cry":
-                                    File.Move(currentfilepath, defaultvaultdir.ToString() + "\\" + longname);
+                                    File.Move(currentfilepath, Path.Combine(defaultvaultdir.ToString(), longname));
                                     if (traces) et.Trace("Form1_DragDrop", "An encrypted document was moved into Vault");
                                     break;
 
                                 case "cry0":
                                     try
                                     {
-                                        File.Move(currentfilepath, defaultfolder.ToString() + "\\" + longname);
+                                        File.Move(currentfilepath, Path.Combine(defaultfolder.ToString(), longname));
                                         if (traces) et.Trace("Form1_DragDrop", "A challenge to authenticate was moved into WF");
                                     }
                                     catch (Exception erm)
@@ -105,12 +105,12 @@ namespace IXVETRA
                                     break;
 
                                 case "cry2":
-                                    File.Move(currentfilepath, defaultfolder.ToString() + "\\" + longname);
+                                    File.Move(currentfilepath, Path.Combine(defaultfolder.ToString(), longname));
                                     if (traces) et.Trace("Form1_DragDrop", "A response to challenge was moved into WF");
                                     break;
 
                                 case "cry3":
-                                    File.Move(currentfilepath, defaultfolder.ToString() + "\\" + longname);
+                                    File.Move(currentfilepath, Path.Combine(defaultfolder.ToString(), longname));
                                     if (traces) et.Trace("Form1_DragDrop", "A secured file was moved into WF");
                                     break;
 
@@ -146,6 +146,11 @@ namespace IXVETRA
                 if (PromptOnDrop) MessageBox.Show("User cancelled operation","Document Processing", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 return;
             }
+        }
+        private void Form1_DragEnter(object sender, DragEventArgs e)
+        {
+            // accept a copy of dropped files, nothing else
+            e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
         }
         private void issuesToReportToolStripMenuItem_Click(object sender, EventArgs e)
         {
@@ -298,15 +303,15 @@ namespace IXVETRA
             defaultfavdir.Remove(0, defaultfavdir.Length);
             if (TripleDES)
             {
-                defaultvaultdir = root + "\\My Vault\\TripleDESVault";
-                defaultworkdir = root + "\\My Vault\\TripleDESVault\\~work";
-                defaultfavdir = root + "\\My Vault\\TripleDESVault\\fav";
+                defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+                defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+                defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
             }
             else
             {
-                defaultvaultdir = root + "\\My Vault\\AESVault";
-                defaultworkdir = root + "\\My Vault\\AESVault\\~work";
-                defaultfavdir = root + "\\My Vault\\AESVault\\fav";
+                defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+                defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+                defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
             }
 
             try
@@ -510,15 +515,15 @@ namespace IXVETRA
                 defaultfavdir.Remove(0, defaultfavdir.Length);
                 if (TripleDES)
                 {
-                    defaultvaultdir = root + "\\My Vault\\TripleDESVault";
-                    defaultworkdir = root + "\\My Vault\\TripleDESVault\\~work";
-                    defaultfavdir = root + "\\My Vault\\TripleDESVault\\fav";
+                    defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+                    defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+                    defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
                 }
                 else
                 {
-                    defaultvaultdir = root + "\\My Vault\\AESVault";
-                    defaultworkdir = root + "\\My Vault\\AESVault\\~work";
-                    defaultfavdir = root + "\\My Vault\\AESVault\\fav";
+                    defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+                    defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+                    defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
                 }
 
                 ArrayList Lexicon = ScanForLockedFiles();
@@ -566,7 +571,7 @@ namespace IXVETRA
                                 }
                                 UnLockAFile(protectfilename);
                                 AuditFile.MakeAuditEntry("FILE UNLOCKED", protectfilename, "Placed in user custody", traces);
-                                string exec = defaultfolder.ToString() + "\\" + unencryptedfilename;
+                                string exec = Path.Combine(defaultfolder.ToString(), unencryptedfilename);
                                 if (File.Exists(exec))
                                 {
                                     try { System.Diagnostics.Process.Start(exec); }

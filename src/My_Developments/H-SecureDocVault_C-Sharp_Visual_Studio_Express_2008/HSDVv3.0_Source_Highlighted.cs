@@ -64,7 +64,7 @@ namespace IXVETRA
 
             string filepath = c[0];
             string cleartext = c[0];
-            string cleartarget = defaultTripleDESworkdir + "\\" + c[1];
+            string cleartarget = Path.Combine(defaultTripleDESworkdir, c[1]);
             if (System.IO.File.Exists(cleartarget))
             {
                 MessageBox.Show("This is a challenge issued from this device.  Processing will not continue and challenge will be cancelled.", "Problem encountered", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -83,9 +83,9 @@ namespace IXVETRA
             string intextstripped = cleartext.Replace(defaultfolder.ToString(), "");
             if (intextstripped != "")
             {
-                if (intextstripped.Substring(0, 1) == "\\") intextstripped = intextstripped.Remove(0, 1);
+                if (intextstripped.Substring(0, 1) == Path.DirectorySeparatorChar.ToString()) intextstripped = intextstripped.Remove(0, 1);
             }
-            int i = intextstripped.IndexOf('\\');
+            int i = intextstripped.IndexOf(Path.DirectorySeparatorChar);
             string foundintextchange = null;
             if (i > 0)
             {
@@ -93,7 +93,7 @@ namespace IXVETRA
             }
             if (foundintextchange != null)
             {
-                if (foundintextchange.Contains("\\")) foundintextchange = foundintextchange.Replace("\\", "");
+                if (foundintextchange.Contains(Path.DirectorySeparatorChar.ToString())) foundintextchange = foundintextchange.Replace(Path.DirectorySeparatorChar.ToString(), "");
             }
 
 
@@ -137,7 +137,7 @@ namespace IXVETRA
 
             if (path.Contains(".cry0"))
             {
-                cleartarget = defaultTripleDESworkdir + "\\" + c[1];
+                cleartarget = Path.Combine(defaultTripleDESworkdir, c[1]);
                 if (System.IO.File.Exists(cleartarget))
                 {
                     if (traces) MessageBox.Show("This is a challenge issued from this device.  Processing will not continue and challenge will be deleted from WatchFolder.", "Problem encountered", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -162,7 +162,7 @@ namespace IXVETRA
                 System.IO.Directory.SetCurrentDirectory(defaultTripleDESworkdir);
                 if (traces) et.Trace(indent, "current working dir is", defaultTripleDESworkdir);
                 string targetdest;
-                targetdest = defaultTripleDESworkdir + "\\" + senttimestamp;
+                targetdest = Path.Combine(defaultTripleDESworkdir, senttimestamp);
                 if (traces) et.Trace(indent, "targetdest is", targetdest);
                 string filetomove;
                 filetomove = path;
@@ -377,7 +377,7 @@ namespace IXVETRA
                 System.IO.Directory.SetCurrentDirectory(defaultTripleDESworkdir);
                 if (traces) et.Trace(indent, "working directory set to", defaultTripleDESworkdir);
                 string targetdest;
-                targetdest = defaultTripleDESworkdir + "\\" + senttimestamp;
+                targetdest = Path.Combine(defaultTripleDESworkdir, senttimestamp);
 
                 if (traces) et.Trace(indent, "targetdest is", targetdest); // instrumentation
                 string filetomove;
@@ -509,15 +509,15 @@ namespace IXVETRA
 
                         if (TripleDES)
                         {
-                            defaultvaultdir = root + "\\My Vault\\TripleDESVault";
-                            defaultworkdir = root + "\\My Vault\\TripleDESVault\\~work";
-                            defaultfavdir = root + "\\My Vault\\TripleDESVault\\fav";
+                            defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+                            defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+                            defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
                         }
                         else
                         {
-                            defaultvaultdir = root + "\\My Vault\\AESVault";
-                            defaultworkdir = root + "\\My Vault\\AESVault\\~work";
-                            defaultfavdir = root + "\\My Vault\\AESVault\\fav";
+                            defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+                            defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+                            defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
                         }
 
                         encryptedfilename = "";
@@ -547,10 +547,10 @@ namespace IXVETRA
                             if (traces) et.Trace("back from UnLockAFile for ", fnames[0].ToString());
 
 
-                            string fnameunlocked = defaultfolder + "\\" + unencryptedfilename;
+                            string fnameunlocked = Path.Combine(defaultfolder.ToString(), unencryptedfilename);
 							                            
                             if (traces) et.Trace(indent, "Process .cry2 file, sending unsecured file named ", fnameunlocked);
-                            string fname2lock = defaultTripleDESworkdir + "\\" + unencryptedfilename;
+                            string fname2lock = Path.Combine(defaultTripleDESworkdir, unencryptedfilename);
                             
                             if (traces) et.Trace(indent, "Process .cry2 file, securing file to send as ", fnameunlocked);
                             System.IO.Directory.SetCurrentDirectory(defaultTripleDESworkdir);
@@ -664,7 +664,7 @@ namespace IXVETRA
 
 							    }
                                 System.IO.Directory.SetCurrentDirectory(defaultTripleDESworkdir);
-                                string cpath = defaultTripleDESworkdir + "\\" + timestamp.ToString();
+                                string cpath = Path.Combine(defaultTripleDESworkdir, timestamp.ToString());
                                 Shredder s = new Shredder();
                                 bool sr1;
                                 sr1 = s.ShredFile(cpath,traces);
@@ -694,15 +694,15 @@ namespace IXVETRA
 
                     if (TripleDES)
                     {
-                        defaultvaultdir = root + "\\My Vault\\TripleDESVault";
-                        defaultworkdir = root + "\\My Vault\\TripleDESVault\\~work";
-                        defaultfavdir = root + "\\My Vault\\TripleDESVault\\fav";
+                        defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+                        defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+                        defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
                     }
                     else
                     {
-                        defaultvaultdir = root + "\\My Vault\\AESVault";
-                        defaultworkdir = root + "\\My Vault\\AESVault\\~work";
-                        defaultfavdir = root + "\\My Vault\\AESVault\\fav";
+                        defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+                        defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+                        defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
                     }
 					if (traces) et.Trace (".cry2 processing completed","continuing ...");
 
@@ -830,9 +830,9 @@ namespace IXVETRA
                             if (traces) et.Trace(indent, "Renaming newly unsecured file", unencryptedfilename);
                             int lastslash=0;
                             int startpos=0 ;
-                            while (unencryptedfilename.IndexOf('\\', startpos) != -1)
+                            while (unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, startpos) != -1)
                             {
-                                lastslash = unencryptedfilename.IndexOf('\\', startpos);
+                                lastslash = unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, startpos);
                                 startpos = lastslash + 1;
                             }
                             if (unencryptedfilename.Length > 0)
@@ -846,7 +846,7 @@ namespace IXVETRA
                                     if (traces) et.Trace(indent, "Newly named file is", unencryptedfilename);
                                     System.IO.File.Copy(atargetdest, unencryptedfilename,true);
                                     string destinationtomove;
-                                    destinationtomove = defaultfolder.ToString() + "\\" + unencryptedfilename;
+                                    destinationtomove = Path.Combine(defaultfolder.ToString(), unencryptedfilename);
                                     System.IO.File.Move(unencryptedfilename, destinationtomove);
                                     System.IO.File.Delete(atargetdest);
                                     MessageBox.Show(destinationtomove + "has been unencrypted and placed in your Watch Folder.\n\nClicking OK implicitly acknowledges receipt of the file and transfer of custody to you.\n\nAudit logs will reflect your receipt of this document.",

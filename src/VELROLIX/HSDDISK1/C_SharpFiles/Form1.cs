@@ -23,18 +23,18 @@ private bool LockAFile(string path)
 				defaultvaultdir.Remove(0, defaultvaultdir.Length);
 				defaultworkdir.Remove(0, defaultworkdir.Length);
 				defaultfavdir.Remove(0, defaultfavdir.Length);
-				defaultvaultdir = root +"\\My Vault\\TripleDESVault";
-				defaultworkdir = root + "\\My Vault\\TripleDESVault\\~work";
-				defaultfavdir = root + "\\My Vault\\TripleDESVault\\fav";
+				defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+				defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+				defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
 			}
 			else 
 			{
 				defaultvaultdir.Remove(0, defaultvaultdir.Length);
 				defaultworkdir.Remove(0, defaultworkdir.Length);
 				defaultfavdir.Remove(0, defaultfavdir.Length);
-				defaultvaultdir = root +"\\My Vault\\AESVault";
-				defaultworkdir = root + "\\My Vault\\AESVault\\~work";
-				defaultfavdir = root + "\\My Vault\\AESVault\\fav";
+				defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+				defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+				defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
 			}
 
 			if(null == path) 
@@ -69,13 +69,13 @@ private bool LockAFile(string path)
 
 				int pointer = 0;
 				int oldpointer = 0;
-				while(encryptedfilename.IndexOf('\\', oldpointer) != -1) 
+				while(encryptedfilename.IndexOf(Path.DirectorySeparatorChar, oldpointer) != -1) 
 				{
-					pointer = encryptedfilename.IndexOf('\\', oldpointer);
+					pointer = encryptedfilename.IndexOf(Path.DirectorySeparatorChar, oldpointer);
 					oldpointer = 1 + pointer;
 				}
 				string newfilename = encryptedfilename.Substring(oldpointer);
-				pointer = path.LastIndexOf('\\');
+				pointer = path.LastIndexOf(Path.DirectorySeparatorChar);
 
 				if(debugflag) 
 					MessageBox.Show(newfilename, "In LockAFile() and this is the encrypted name of the output file:");
@@ -89,18 +89,18 @@ private bool LockAFile(string path)
 					defaultvaultdir.Remove(0, defaultvaultdir.Length);
 					defaultworkdir.Remove(0, defaultworkdir.Length);
 					defaultfavdir.Remove(0, defaultfavdir.Length);
-					defaultvaultdir = root +"\\My Vault\\TripleDESVault";
-					defaultworkdir = root + "\\My Vault\\TripleDESVault\\~work";
-					defaultfavdir = root + "\\My Vault\\TripleDESVault\\fav";
+					defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
+					defaultworkdir = Path.Combine(root, "My Vault", "TripleDESVault", "~work");
+					defaultfavdir = Path.Combine(root, "My Vault", "TripleDESVault", "fav");
 				} //end if TripleDES
 				else 
 				{
 					defaultvaultdir.Remove(0, defaultvaultdir.Length);
 					defaultworkdir.Remove(0, defaultworkdir.Length);
 					defaultfavdir.Remove(0, defaultfavdir.Length);
-					defaultvaultdir = root +"\\My Vault\\AESVault";
-					defaultworkdir = root + "\\My Vault\\AESVault\\~work";
-					defaultfavdir = root + "\\My Vault\\AESVault\\fav";
+					defaultvaultdir = Path.Combine(root, "My Vault", "AESVault");
+					defaultworkdir = Path.Combine(root, "My Vault", "AESVault", "~work");
+					defaultfavdir = Path.Combine(root, "My Vault", "AESVault", "fav");
 
 				} // end else AES
 
@@ -115,42 +115,42 @@ private bool LockAFile(string path)
 					case 0:
 						break;
 					case 1:
-						newpath.Append("\\WORDDOCS");
+						newpath.Append(Path.DirectorySeparatorChar + "WORDDOCS");
 						break;
 					case 2:
-						newpath.Append("\\SPREADSHEET");
+						newpath.Append(Path.DirectorySeparatorChar + "SPREADSHEET");
 						break;
 					case 3:
-						newpath.Append("\\PRESENTATION");
+						newpath.Append(Path.DirectorySeparatorChar + "PRESENTATION");
 						break;
 					case 4:
-						newpath.Append("\\TEXTFILES");
+						newpath.Append(Path.DirectorySeparatorChar + "TEXTFILES");
 						break;
 					case 5:
-						newpath.Append("\\MEDIA");
+						newpath.Append(Path.DirectorySeparatorChar + "MEDIA");
 						break;
  					case 6:
-						newpath.Append("\\DATABASE");
+						newpath.Append(Path.DirectorySeparatorChar + "DATABASE");
 						break;
 					case 7:
-						newpath.Append("\\WEBFILES");
+						newpath.Append(Path.DirectorySeparatorChar + "WEBFILES");
 						break;
 					case 8:
-						newpath.Append("\\CADDOCS");
+						newpath.Append(Path.DirectorySeparatorChar + "CADDOCS");
 						break;
 					case 9:
-						newpath.Append("\\ARCHIVE");
+						newpath.Append(Path.DirectorySeparatorChar + "ARCHIVE");
 						break;
 					case 10:
-						newpath.Append("\\SOURCE_SCRIPT");
+						newpath.Append(Path.DirectorySeparatorChar + "SOURCE_SCRIPT");
 						break;
 					case 11:
-						newpath.Append("\\USERCUSTOM");
+						newpath.Append(Path.DirectorySeparatorChar + "USERCUSTOM");
 						break;
 
 
 				}
-				newpath.Append("\\");
+				newpath.Append(Path.DirectorySeparatorChar);
 			
 				newpath.Append(newfilename);
 				if(traces) 
@@ -510,9 +510,9 @@ private bool LockAFile(string path)
 
 				int pointer = 0;
 				int oldpointer = 0;
-				while(unencryptedfilename.IndexOf('\\', oldpointer) != -1) 
+				while(unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, oldpointer) != -1) 
 				{
-					pointer = unencryptedfilename.IndexOf('\\', oldpointer);
+					pointer = unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, oldpointer);
 					oldpointer = 1 + pointer;
 				}
 				string newfilename = unencryptedfilename.Substring(oldpointer);
@@ -536,41 +536,41 @@ private bool LockAFile(string path)
 						case 0: 
 							break;
 						case 1:
-							newpath.Append("\\WORDDOCS");
+							newpath.Append(Path.DirectorySeparatorChar + "WORDDOCS");
 							break;
 						case 2:
-							newpath.Append("\\SPREADSHEET");
+							newpath.Append(Path.DirectorySeparatorChar + "SPREADSHEET");
 							break;
 						case 3:
-							newpath.Append("\\PRESENTATION");
+							newpath.Append(Path.DirectorySeparatorChar + "PRESENTATION");
 							break;
 						case 4:
-							newpath.Append("\\TEXTFILES");
+							newpath.Append(Path.DirectorySeparatorChar + "TEXTFILES");
 							break;
 						case 5:
-							newpath.Append("\\MEDIA");
+							newpath.Append(Path.DirectorySeparatorChar + "MEDIA");
 							break;
 						case 6:
-							newpath.Append("\\DATABASE");
+							newpath.Append(Path.DirectorySeparatorChar + "DATABASE");
 							break;
 						case 7:
-							newpath.Append("\\WEBFILES");
+							newpath.Append(Path.DirectorySeparatorChar + "WEBFILES");
 							break;
 						case 8:
-							newpath.Append("\\CADDOCS");
+							newpath.Append(Path.DirectorySeparatorChar + "CADDOCS");
 							break;
 						case 9:
-							newpath.Append("\\ARCHIVE");
+							newpath.Append(Path.DirectorySeparatorChar + "ARCHIVE");
 							break;
 						case 10:
-							newpath.Append("\\SOURCE_SCRIPT");
+							newpath.Append(Path.DirectorySeparatorChar + "SOURCE_SCRIPT");
 							break;
 						case 11:
-							newpath.Append("\\USERCUSTOM");
+							newpath.Append(Path.DirectorySeparatorChar + "USERCUSTOM");
 							break;
 					}
 
-					newpath.Append("\\");
+					newpath.Append(Path.DirectorySeparatorChar);
 					newpath.Append(newfilename);
 				} //end if CreateVaultDirStructure - i.e. user wants unencrypted files in the same dir structire in the 
 					//watch folder as they are in the vault.
@@ -580,7 +580,7 @@ private bool LockAFile(string path)
 					if(traces) 
 						et.Trace(indent, "user wants unlocked files put in watch folder root", "");
 					newpath.Append(defaultfolder.ToString());
-					newpath.Append("\\");
+					newpath.Append(Path.DirectorySeparatorChar);
 					//CAUTION - WHEN PUTTING FILES IN THE ROOT FOLDER - YOU HAVE TO USE ONLY THE FILE NAME (NO PATH)
 					newpath.Append(newfilename);
 				}
@@ -739,9 +739,9 @@ private bool LockAFile(string path)
 		{
 			int pointer = 0;
 			int oldpointer = 0;
-			while(fullpathname.IndexOf('\\', oldpointer) != -1) 
+			while(fullpathname.IndexOf(Path.DirectorySeparatorChar, oldpointer) != -1) 
 			{
-				pointer = fullpathname.IndexOf('\\', oldpointer);
+				pointer = fullpathname.IndexOf(Path.DirectorySeparatorChar, oldpointer);
 				oldpointer = 1 + pointer;
 			}
 			string shortname = fullpathname.Substring(oldpointer);

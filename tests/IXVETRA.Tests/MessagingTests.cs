@@ -1,0 +1,201 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+namespace IXVETRA.Tests
+{
+    /// <summary>Secure messages, problem reports and the secure file transfer, through the test's SMTP server.</summary>
+    public class MessagingTests
+    {
+        static string Audit()
+        {
+            return File.ReadAllText(Path.Combine(Flow.Home, "My Vault", "Data", "audit.xml"));
+        }
+
+        [Fact]
+        public void AMessageIsMailedEncryptedAndOnlyItsRecipientDecodesIt()
+        {
+            using (Mailbox mail = new Mailbox())
+            {
+                Child.Run("MessagingTests.NoMailSettings", Child.NewHome());
+                Child.Run("MessagingTests.Send", Child.NewHome(), mail.Env);
+                Child.Run("MessagingTests.Decode", Child.NewHome(), mail.Env);
+            }
+        }
+
+        static void NoMailSettings()
+        {
+            Flow.FirstRun()
+                .OnMessage("Email settings appear to be invalid")
+                .Start(main => Ui.Menu(main, "sendSecureMessageToolStripMenuItem"));
+        }
+
+        static void Send()
+        {
+            Ui ui = Flow.FirstRun(f => { Flow.Mail(f, "alice@example.org"); Ui.Check(f, "pin4MsgsCheckBox", true); })
+                .EnterPin()
+                .On<SendMsg>(f => { Ui.Set(f, "messageTextBox", "meet at noon"); Ui.Click(f, "sendButton"); })
+                .OnMessage("Please provide")
+                .On<SendMsg>(f =>
+                {
+                    Ui.Set(f, "toTextBox", "bob@example.org");
+                    Ui.Set(f, "messageTextBox", "meet at noon");
+                    Ui.Click(f, "sendButton");
+                })
+                .EnterPin()
+                .EnterPassword()
+                .On<DecryptMsg>(f => Ui.Later(f, () =>
+                {
+                    Ui.Find<TextBox>(f, "inputTextBox").Text = Mailbox.Body(Mailbox.MessageTo("bob@example.org"));
+                    Ui.Find<Button>(f, "decryptButton").PerformClick();
+                    Ui.Find<Button>(f, "cancelButton").PerformClick();
+                }))
+                .OnMessage("could not be decrypted");
+            ui.Start(main =>
+            {
+                Ui.Menu(main, "sendSecureMessageToolStripMenuItem");
+                string message = Mailbox.MessageTo("bob@example.org");
+                Assert.DoesNotContain("meet at noon", message);
+                Assert.Contains("Recipient: bob@example.org", Audit());
+                Ui.Menu(main, "decodeSecuredMessageToolStripMenuItem");
+            });
+        }
+
+        static void Decode()
+        {
+            string text = null, sender = null;
+            Ui ui = Flow.FirstRun(f => Flow.Mail(f, "bob@example.org"))
+                .EnterPassword()
+                .On<DecryptMsg>(f => Ui.Later(f, () =>
+                {
+                    Ui.Find<TextBox>(f, "inputTextBox").Text = Mailbox.Body(Mailbox.MessageTo("bob@example.org"));
+                    Ui.Find<Button>(f, "decryptButton").PerformClick();
+                    text = Ui.Find<TextBox>(f, "outputTextBox").Text;
+                    sender = f.UserInput;
+                    Ui.Find<Button>(f, "replyButton").PerformClick();
+                }))
+                .On<SendMsg>(f => Ui.Click(f, "cancelButton"));
+            ui.Start(main =>
+            {
+                Ui.Menu(main, "decodeSecuredMessageToolStripMenuItem");
+                Assert.Equal("meet at noon", text);
+                Assert.Equal("alice@example.org", sender);
+            });
+        }
+
+        [Fact]
+        public void AProblemReportReachesTheMailServer()
+        {
+            using (Mailbox mail = new Mailbox())
+                Child.Run("MessagingTests.Report", Child.NewHome(), mail.Env);
+        }
+
+        static void Report()
+        {
+            Ui ui = Flow.FirstRun(f => Flow.Mail(f, "alice@example.org"))
+                .On<BugReport>(f => { Ui.Set(f, "descriptionTextBox", "the icon vanished"); Ui.Click(f, "sendButton"); })
+                .OnMessage("Your report was sent.");
+            ui.Start(main =>
+            {
+                Ui.Menu(main, "issuesToReportToolStripMenuItem");
+                Assert.Contains("the icon vanished", Mailbox.Body(Mailbox.MessageTo("support@jalvatrollc.example")));
+            });
+        }
+
+        [Fact]
+        public void AFileTravelsSecurelyBetweenTwoInstallations()
+        {
+            using (Mailbox mail = new Mailbox())
+            {
+                string alice = Child.NewHome(), bob = Child.NewHome();
+                Child.Run("MessagingTests.Challenge", alice, mail.Env);
+                Child.Run("MessagingTests.Respond", bob, mail.Env);
+                Child.Run("MessagingTests.SendFile", alice, mail.Env);
+                Child.Run("MessagingTests.ReceiveFile", bob, mail.Env);
+                Assert.Equal(Encoding.UTF8.GetBytes("quarterly numbers"),
+                    File.ReadAllBytes(Path.Combine(bob, "My Vault", "My WatchFolder", "report.txt")));
+            }
+        }
+
+        static void Arrives(Ui ui, string ending)
+        {
+            Mailbox.SaveAttachment(ending, Flow.WatchFolder);
+            Ui.WaitFor(() => ui.Answered, "the " + ending + " to be processed", 60);
+        }
+
+        static void Challenge()
+        {
+            Flow.Put("report.txt", "quarterly numbers");
+            Ui ui = Flow.FirstRun(f => Flow.Mail(f, "alice@example.org"))
+                .EnterPin()
+                .On<ShowVault>(f => Ui.Click(f, "sendButton"))
+                .On<KeyRing>(f =>
+                {
+                    Ui.Set(f, "nameTextBox", "Bob");
+                    Ui.Set(f, "emailTextBox", "bob@example.org");
+                    Ui.Later(f, () =>
+                    {
+                        Ui.Find<Button>(f, "addButton").PerformClick();
+                        Ui.Find<ListBox>(f, "contactsListBox").SelectedIndex = 0;
+                        Ui.Find<Button>(f, "chooseButton").PerformClick();
+                    });
+                })
+                .OnMessage("A request to accept a secure file was sent to")
+                .On<ShowVault>(f => Ui.Click(f, "closeButton"))
+                .OnMessage("This is a challenge issued from this device.");
+            ui.Start(main =>
+            {
+                Ui.Menu(main, "secureItemsAtRiskToolStripMenuItem");
+                Ui.Menu(main, "lockedToolStripMenuItem");
+                string own = Directory.GetFiles(Flow.Vault(true, "~work"), "*.cry0")[0];
+                Assert.True(File.Exists(Mailbox.SaveAttachment(".cry0", Path.Combine(Flow.Home, "mail"))));
+                File.Copy(own, Path.Combine(Flow.WatchFolder, Path.GetFileName(own)));
+                Ui.WaitFor(() => ui.Answered, "the own challenge to be recognised");
+                Ui.WaitFor(() => Directory.GetFiles(Flow.WatchFolder, "*.cry0").Length == 0, "the own challenge to be cancelled");
+            });
+        }
+
+        static void Respond()
+        {
+            Ui ui = Flow.FirstRun(f => Flow.Mail(f, "bob@example.org"))
+                .OnMessage("A set of credentials was detected")
+                .On<ChallengeResponse>(f => Ui.Click(f, "acceptButton"))
+                .OnMessage("Response was successful.");
+            ui.Start(main => Arrives(ui, ".cry0"));
+        }
+
+        static void SendFile()
+        {
+            Ui ui = Flow.Restart()
+                .OnMessage("A response to your request to accept a file has been received.")
+                .OnMessage("Next, you will choose the file to send to bob@example.org")
+                .OnFile(Flow.Vault(false, "TEXTFILES", "report_txt.cry"))
+                .OnMessage("The secured file has been sent.");
+            ui.Start(main => Arrives(ui, ".cry2"));
+        }
+
+        static void ReceiveFile()
+        {
+            string ack = null;
+            Ui ui = Flow.Restart()
+                .EnterPassword()
+                .OnMessage("Your password has been verified.")
+                .OnMessage("A secured file has been detected")
+                .OnMessage("has been unencrypted and placed in your Watch Folder")
+                .OnMessage("Acknowledge receipt?", "Yes")
+                .On<SendMsg>(f =>
+                {
+                    Ui.Set(f, "toTextBox", "alice@example.org");
+                    Ui.Set(f, "messageTextBox", "report.txt received");
+                    Ui.Click(f, "sendButton");
+                });
+            ui.Start(main =>
+            {
+                Arrives(ui, ".cry3");
+                Ui.WaitFor(() => Audit().Contains("Recipient: alice@example.org"), "the acknowledgement");
+            });
+        }
+    }
+}

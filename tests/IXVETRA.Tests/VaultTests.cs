@@ -1,0 +1,173 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Windows.Forms;
+using Xunit;
+
+namespace IXVETRA.Tests
+{
+    /// <summary>The WatchFolder scan, locking into the vault and unlocking out of it.</summary>
+    public class VaultTests
+    {
+        static void PutDocuments()
+        {
+            Flow.Put("report.txt", "quarterly numbers");
+            Flow.Put(Path.Combine("sub", "letter.doc"), "dear sir");
+            Flow.Put("photo.xyz", "not a watched type");
+        }
+
+        [Fact]
+        public void ScanCountsWatchedFilesInTheWatchFolderAndItsSubfolders()
+        {
+            Child.Run("VaultTests.Scan", Child.NewHome());
+        }
+
+        static void Scan()
+        {
+            PutDocuments();
+            Flow.FirstRun().Start(main =>
+            {
+                Assert.Equal("2 files at risk, click to lock them.", Flow.OpenMenu(main));
+                File.Delete(Path.Combine(Flow.WatchFolder, "report.txt"));
+                Assert.Equal("1 file at risk, click to lock it.", Flow.OpenMenu(main));
+            });
+        }
+
+        [Fact]
+        public void AesLocksEachFileIntoItsTypeFolderAndUnlocksItBackAfterHintRecovery()
+        {
+            Child.Run("VaultTests.AesLockAndUnlock", Child.NewHome());
+        }
+
+        static void AesLockAndUnlock()
+        {
+            PutDocuments();
+            Ui ui = Flow.FirstRun()
+                .EnterPin()
+                .On<ShowVault>(f => Flow.Choose(f, "vaultListBox", "report_txt.cry", "unlockButton"))
+                .EnterPassword("Wrong1234")
+                .OnMessage("Invalid or incorrect password")
+                .On<HintRecovery>(f => { Ui.Set(f, "answer1TextBox", Flow.HintAnswer); Ui.Click(f, "okButton"); })
+                .OnMessage("Here is your password");
+            ui.Start(main =>
+            {
+                Ui.Menu(main, "secureItemsAtRiskToolStripMenuItem");
+                Assert.True(File.Exists(Flow.Vault(false, "TEXTFILES", "report_txt.cry")));
+                Assert.True(File.Exists(Flow.Vault(false, "WORDDOCS", "letter_doc.cry")));
+                Assert.False(File.Exists(Path.Combine(Flow.WatchFolder, "report.txt")));
+                Assert.False(File.Exists(Path.Combine(Flow.WatchFolder, "sub", "letter.doc")));
+                Assert.NotEqual("quarterly numbers", File.ReadAllText(Flow.Vault(false, "TEXTFILES", "report_txt.cry")));
+
+                Ui.Menu(main, "lockedToolStripMenuItem");
+                Assert.Equal("quarterly numbers", File.ReadAllText(Path.Combine(Flow.WatchFolder, "report.txt")));
+            });
+        }
+
+        [Fact]
+        public void TripleDesLocksAndUnlocksIntoTheTypeFolderOfTheWatchFolder()
+        {
+            Child.Run("VaultTests.TripleDesLockAndUnlock", Child.NewHome());
+        }
+
+        static void TripleDesLockAndUnlock()
+        {
+            PutDocuments();
+            Ui ui = Flow.FirstRun(f => { Ui.Check(f, "tripleDesRadioButton", true); Ui.Check(f, "cvdsCheckBox", true); })
+                .EnterPin()
+                .On<ShowVault>(f => Flow.Choose(f, "vaultListBox", "letter_doc.cry", "unlockButton"))
+                .EnterPassword();
+            ui.Start(main =>
+            {
+                Ui.Menu(main, "secureItemsAtRiskToolStripMenuItem");
+                Assert.True(File.Exists(Flow.Vault(true, "TEXTFILES", "report_txt.cry")));
+                Assert.True(File.Exists(Flow.Vault(true, "WORDDOCS", "letter_doc.cry")));
+                Assert.False(Directory.Exists(Flow.Vault(false, "TEXTFILES")));
+
+                Ui.Menu(main, "lockedToolStripMenuItem");
+                Assert.Equal("dear sir", File.ReadAllText(Path.Combine(Flow.WatchFolder, "WORDDOCS", "letter.doc")));
+            });
+        }
+
+        [Fact]
+        public void AWrongPinWithFailedHintsDeniesTheVault()
+        {
+            Child.Run("VaultTests.WrongPin", Child.NewHome());
+        }
+
+        static void WrongPin()
+        {
+            Ui ui = Flow.FirstRun()
+                .EnterPin("1111")
+                .OnMessage("Your PIN code was not accepted.")
+                .On<HintRecovery>(f => { Ui.Set(f, "answer1TextBox", "Fido"); Ui.Click(f, "okButton"); })
+                .OnMessage("The answers do not match")
+                .OnMessage("Unauthorized access attempt detected.");
+            ui.Start(main => Ui.Menu(main, "lockedToolStripMenuItem"));
+        }
+
+        [Fact]
+        public void DoubleClickListsTheFilesAtRiskAndLocksTheChosenOne()
+        {
+            Child.Run("VaultTests.DoubleClick", Child.NewHome());
+        }
+
+        static void DoubleClick()
+        {
+            PutDocuments();
+            Ui ui = Flow.FirstRun()
+                .On<ShowWF>(f => Flow.Choose(f, "filesListBox", "letter.doc", "okButton"));
+            ui.Start(main =>
+            {
+                Ui.Call(main, "OnDoubleClick", EventArgs.Empty);
+                Assert.True(File.Exists(Flow.Vault(false, "WORDDOCS", "letter_doc.cry")));
+                Assert.True(File.Exists(Path.Combine(Flow.WatchFolder, "report.txt")));
+            });
+        }
+
+        [Fact]
+        public void AFileDroppedOnTheIconIsCopiedInAndLocked()
+        {
+            Child.Run("VaultTests.Drop", Child.NewHome());
+        }
+
+        static void Drop()
+        {
+            string outside = Path.Combine(Flow.Home, "plan.txt");
+            File.WriteAllText(outside, "the plan");
+            Ui ui = Flow.FirstRun().OnMessage("Do you want to secure this document now?", "Yes");
+            ui.Start(main =>
+            {
+                DataObject text = new DataObject(DataFormats.Text, "just text");
+                DragEventArgs enter = new DragEventArgs(text, 0, 0, 0, DragDropEffects.All, DragDropEffects.None);
+                Ui.Call(main, "OnDragEnter", enter);
+                Assert.Equal(DragDropEffects.None, enter.Effect);
+
+                DataObject files = new DataObject(DataFormats.FileDrop, new string[] { outside });
+                enter = new DragEventArgs(files, 0, 0, 0, DragDropEffects.All, DragDropEffects.None);
+                Ui.Call(main, "OnDragEnter", enter);
+                Assert.Equal(DragDropEffects.Copy, enter.Effect);
+                Ui.Call(main, "OnDragDrop", new DragEventArgs(files, 0, 0, 0, DragDropEffects.All, DragDropEffects.Copy));
+                Assert.True(File.Exists(Flow.Vault(false, "TEXTFILES", "plan_txt.cry")));
+                Assert.False(File.Exists(outside));
+            });
+        }
+
+        [Fact]
+        public void AFileCreatedInTheWatchFolderIsScannedAtOnce()
+        {
+            Child.Run("VaultTests.Created", Child.NewHome());
+        }
+
+        static void Created()
+        {
+            Flow.FirstRun().Start(main =>
+            {
+                Assert.Equal(0, Ui.Get(main, "FilesAtRisk"));
+                Flow.Put("new.txt", "fresh");
+                Ui.WaitFor(() => (int)Ui.Get(main, "FilesAtRisk") == 1, "the scan after the file was created");
+                File.Delete(Path.Combine(Flow.WatchFolder, "new.txt"));
+                Ui.WaitFor(() => (int)Ui.Get(main, "FilesAtRisk") == 0, "the scan after the file was deleted");
+            });
+        }
+    }
+}
