@@ -232,8 +232,8 @@ namespace IXVETRA
             this.pinTextBox = AddTextBox(page, "pinTextBox", "PIN code:", 12, true);
             this.passwordTextBox = AddTextBox(page, "passwordTextBox", "Password:", 40, true);
             this.confirmPasswordTextBox = AddTextBox(page, "confirmPasswordTextBox", "Password (again):", 68, true);
-            AddLabel(page, "A password needs at least 8 characters with an upper-case letter, a lower-case letter " +
-                "and a digit.  Once set, leave both password boxes empty to keep the current password.",
+            AddLabel(page, "At least 8 characters with an upper-case letter, a lower-case letter and a digit.  " +
+                "Once set, leave both boxes empty to keep the current password.",
                 175, 92, 300, 42);
 
             this.watchFolderTextBox = AddTextBox(page, "watchFolderTextBox", "Watch folder:", 140, false);

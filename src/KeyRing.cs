@@ -196,12 +196,6 @@ namespace IXVETRA
                                 MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            if (!email.Contains("@") || email.Contains(" "))
-            {
-                MessageBox.Show(email + " is not a valid e-mail address.", "Contact not added",
-                                MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
-            }
 
             string contact = name + "|" + organisation + "|" + email;
             try

@@ -62,6 +62,12 @@ namespace IXVETRA.Tests
                 Assert.Equal("2525", Ui.Get(main, "smtpport"));
                 Assert.False((bool)Ui.Get(main, "SSLValue"));
                 Assert.Equal(watched, ((FileSystemWatcher)Ui.Get(main, "MyFileWatcher")).Path);
+
+                object key = Registry.CurrentUser.OpenSubKey(@"Software\IXVETRA3.0").GetValue("ProductKey");
+                object productType = Activator.CreateInstance(typeof(Form1).Assembly.GetType("IXVETRA.ProductType"), true);
+                Ui.Call(productType, "GetVersion", Ui.Get(main, "DeviceID"), false);
+                Assert.Equal(Ui.Get(main, "productkey"), Ui.Call(productType, "Decode", key));
+                Assert.Equal("07", ((string)Ui.Get(main, "productkey")).Substring(18, 2));
             });
         }
 
@@ -111,6 +117,10 @@ namespace IXVETRA.Tests
 
         static void SessionLog()
         {
+            string data = Path.Combine(Flow.Home, "My Vault", "Data");
+            Directory.CreateDirectory(data);
+            File.WriteAllText(Path.Combine(data, "audit.xml"), "<AuditLog><Entry date=\"" + DateTime.Now.AddDays(-40).ToString("o") +
+                "\" user=\"me\" what=\"OLD ENTRY\" detail=\"-\" result=\"-\"/></AuditLog>");
             string entries = "";
             Ui ui = Flow.FirstRun()
                 .On<PIN>(f => Ui.Click(f, "cancelButton"))
@@ -127,6 +137,7 @@ namespace IXVETRA.Tests
                 Ui.Menu(main, "settingsToolStripMenuItem");
                 Ui.Menu(main, "auditLogReviewToolStripMenuItem");
                 Assert.Contains("User cancelled PIN Entry", entries);
+                Assert.DoesNotContain("OLD ENTRY", entries);
             });
         }
 
@@ -196,6 +207,7 @@ namespace IXVETRA.Tests
                 Assert.False((bool)Ui.Get(main, "PasswordExpired"));
 
                 Ui.Call(main, "OnChanged", main, new FileSystemEventArgs(WatcherChangeTypes.Changed, Flow.WatchFolder, "note.txt"));
+                Assert.Contains("OnChanged", File.ReadAllText(Path.Combine(Flow.Home, "My Vault", "Data", "trace.log")));
                 Ui.Call(main, "OnKeyDown", new KeyEventArgs(Keys.F12 | Keys.Shift | Keys.Alt));
                 Assert.False(main.traces);
             });
