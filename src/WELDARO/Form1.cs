@@ -453,7 +453,7 @@ namespace IXVETRA {
             key.SetValue("LastXY", this.Top.ToString() + "," + this.Left.ToString());
             AuditFile.MakeAuditEntry("PROGRAM EXIT", ForcedExit ? "Forced exit" : "Exit requested by user", Environment.UserName.ToString(), traces);
             notifyIcon1.Visible = false;
-            Application.Exit();
+            Environment.Exit(0);
         }
 
         // the icon window has no border: drag it with the left button

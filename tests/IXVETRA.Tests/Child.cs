@@ -41,6 +41,13 @@ namespace IXVETRA.Tests
             return home;
         }
 
+        /// <summary>PATH with the stand-ins of stubs/ first, as the README's start command sets it.</summary>
+        public static Dictionary<string, string> Stubs()
+        {
+            string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(new Uri(typeof(Child).Assembly.CodeBase).LocalPath), "..", "..", "..", "..", ".."));
+            return new Dictionary<string, string> { { "PATH", Path.Combine(root, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH") } };
+        }
+
         /// <summary>Runs Class.Method in a child process; fails the test unless it passes. Returns what it printed.</summary>
         public static string Run(string scenario, string home, IDictionary<string, string> env = null, bool expectPass = true)
         {
@@ -73,7 +80,7 @@ namespace IXVETRA.Tests
                 lock (output) text = output.ToString();
                 if (expectPass)
                     Assert.True(p.ExitCode == 0 && text.Contains("SCENARIO PASSED"), scenario + " exit " + p.ExitCode + ":\n" + text);
-                return text;
+                return text + "EXIT " + p.ExitCode;
             }
         }
     }

@@ -83,6 +83,20 @@ namespace IXVETRA.Tests
             return ui.On<PwdEntry>(f => { Ui.Set(f, "passwordTextBox", password); Ok(f); });
         }
 
+        /// <summary>Adds a contact to the key ring, then chooses it.</summary>
+        public static void AddContact(KeyRing f, string name, string organisation, string email)
+        {
+            Ui.Set(f, "nameTextBox", name);
+            Ui.Set(f, "organisationTextBox", organisation);
+            Ui.Set(f, "emailTextBox", email);
+            Ui.Later(f, () =>
+            {
+                Ui.Find<Button>(f, "addButton").PerformClick();
+                Ui.Find<ListBox>(f, "contactsListBox").SelectedIndex = 0;
+                Ui.Find<Button>(f, "chooseButton").PerformClick();
+            });
+        }
+
         /// <summary>Chooses the list entry whose text holds part, then clicks the button.</summary>
         public static void Choose(Form f, string list, string part, string button)
         {

@@ -131,17 +131,7 @@ namespace IXVETRA.Tests
             Ui ui = Flow.FirstRun(f => Flow.Mail(f, "alice@example.org"))
                 .EnterPin()
                 .On<ShowVault>(f => Ui.Click(f, "sendButton"))
-                .On<KeyRing>(f =>
-                {
-                    Ui.Set(f, "nameTextBox", "Bob");
-                    Ui.Set(f, "emailTextBox", "bob@example.org");
-                    Ui.Later(f, () =>
-                    {
-                        Ui.Find<Button>(f, "addButton").PerformClick();
-                        Ui.Find<ListBox>(f, "contactsListBox").SelectedIndex = 0;
-                        Ui.Find<Button>(f, "chooseButton").PerformClick();
-                    });
-                })
+                .On<KeyRing>(f => Flow.AddContact(f, "Bob", "", "bob@example.org"))
                 .OnMessage("A request to accept a secure file was sent to")
                 .On<ShowVault>(f => Ui.Click(f, "closeButton"))
                 .OnMessage("This is a challenge issued from this device.");
@@ -178,7 +168,6 @@ namespace IXVETRA.Tests
 
         static void ReceiveFile()
         {
-            string ack = null;
             Ui ui = Flow.Restart()
                 .EnterPassword()
                 .OnMessage("Your password has been verified.")

@@ -150,18 +150,7 @@ namespace IXVETRA.Tests
         static void Contacts()
         {
             Ui ui = Flow.FirstRun()
-                .On<KeyRing>(f =>
-                {
-                    Ui.Set(f, "nameTextBox", "Ann Other");
-                    Ui.Set(f, "organisationTextBox", "Acme");
-                    Ui.Set(f, "emailTextBox", "ann@example.org");
-                    Ui.Later(f, () =>
-                    {
-                        Ui.Find<Button>(f, "addButton").PerformClick();
-                        Ui.Find<ListBox>(f, "contactsListBox").SelectedIndex = 0;
-                        Ui.Find<Button>(f, "chooseButton").PerformClick();
-                    });
-                })
+                .On<KeyRing>(f => Flow.AddContact(f, "Ann Other", "Acme", "ann@example.org"))
                 .OnMessage("ann@example.org");
             ui.Start(main =>
             {
@@ -171,9 +160,10 @@ namespace IXVETRA.Tests
         }
 
         [Fact]
-        public void HideShowHelpAboutRemindersIdleTimeoutAndTraces()
+        public void HideShowOpenHelpAboutRemindersIdleTimeoutAndTraces()
         {
-            Child.Run("SettingsTests.SmallJobs", Child.NewHome());
+            string output = Child.Run("SettingsTests.SmallJobs", Child.NewHome(), Child.Stubs());
+            Assert.Matches("explorer.exe stand-in: .*My Vault.My WatchFolder\n.*total", output);
         }
 
         static void SmallJobs()
@@ -194,6 +184,7 @@ namespace IXVETRA.Tests
                 Assert.True(((NotifyIcon)Ui.Get(main, "notifyIcon1")).Visible);
                 Ui.Menu(main, "ShowtoolStripMenuItem1");
                 Assert.True(main.Visible);
+                Ui.Menu(main, "openWatchFolderInExplorerToolStripMenuItem");
                 Ui.Menu(main, "helpToolStripMenuItem");
                 Ui.Menu(main, "aboutToolStripMenuItem");
 

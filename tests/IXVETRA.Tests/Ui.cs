@@ -113,11 +113,17 @@ namespace IXVETRA.Tests
                 yield return f;
         }
 
-        /// <summary>Runs the program from its start; script runs once the icon window is shown, then the program ends.</summary>
+        /// <summary>
+        /// Runs the program from its start; script runs once the icon window is shown, then this process ends with the
+        /// scenario's result (the program's own Exit ends it too: a scenario that ends that way prints no result).
+        /// </summary>
         public void Start(Action<Form1> script)
         {
-            Exception failure = null;
-            Application.ThreadException += (s, e) => problems.Add("exception in the program: " + e.Exception);
+            Application.ThreadException += (s, e) =>
+            {
+                Console.WriteLine("exception in the program: " + e.Exception);
+                problems.Add("exception in the program: " + e.Exception);
+            };
             Timer scriptTimer = new Timer();
             scriptTimer.Interval = 300;
             scriptTimer.Tick += (s, e) =>
@@ -129,17 +135,34 @@ namespace IXVETRA.Tests
                 if (main == null)
                     return;
                 scriptTimer.Stop();
+                Exception failure = null;
                 try { script(main); }
                 catch (Exception ex) { failure = ex; }
                 Console.WriteLine("SCRIPT DONE");
-                Application.Exit();
+                End(failure);
             };
             scriptTimer.Start();
             typeof(Form1).Assembly.EntryPoint.Invoke(null, new object[0]);
-            scriptTimer.Stop();
-            if (failure != null)
-                throw new Exception("script failed", failure);
-            Finish();
+            End(new Exception("the program ended before the script ran"));
+        }
+
+        void End(Exception failure)
+        {
+            try
+            {
+                if (failure != null)
+                    throw new Exception("script failed", failure);
+                Finish();
+                Console.WriteLine("SCENARIO PASSED");
+                Console.Out.Flush();
+                Environment.Exit(0);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("SCENARIO FAILED: " + e);
+                Console.Out.Flush();
+                Environment.Exit(1);
+            }
         }
 
         /// <summary>Stops answering; fails when a dialog was unexpected or an expected one never came.</summary>
