@@ -61,12 +61,12 @@ namespace IXVETRA
             this.descriptionLabel.Name = "descriptionLabel";
             this.descriptionLabel.Text = "Please describe the problem (what you did, what happened, what you expected):";
             this.descriptionLabel.Location = new Point(12, 36);
-            this.descriptionLabel.Size = new Size(440, 20);
+            this.descriptionLabel.Size = new Size(440, 30);
 
             this.descriptionTextBox = new TextBox();
             this.descriptionTextBox.Name = "descriptionTextBox";
-            this.descriptionTextBox.Location = new Point(12, 58);
-            this.descriptionTextBox.Size = new Size(440, 180);
+            this.descriptionTextBox.Location = new Point(12, 68);
+            this.descriptionTextBox.Size = new Size(440, 170);
             this.descriptionTextBox.Multiline = true;
             this.descriptionTextBox.AcceptsReturn = true;
             this.descriptionTextBox.ScrollBars = ScrollBars.Vertical;

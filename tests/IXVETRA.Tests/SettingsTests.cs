@@ -182,6 +182,7 @@ namespace IXVETRA.Tests
                 Ui.Menu(main, "HidetoolStripMenuItem1");
                 Assert.False(main.Visible);
                 Assert.True(((NotifyIcon)Ui.Get(main, "notifyIcon1")).Visible);
+                Assert.NotNull(((NotifyIcon)Ui.Get(main, "notifyIcon1")).Icon);
                 Ui.Menu(main, "ShowtoolStripMenuItem1");
                 Assert.True(main.Visible);
                 Ui.Menu(main, "openWatchFolderInExplorerToolStripMenuItem");
