@@ -236,7 +236,7 @@ namespace IXVETRA
 						string results = GetShortFileName(e.FullPath) +
 							", type: " + filetype + ", watched by policy in effect is " + add2results;
 						if (traces) et.Trace(indent, "OnChanged ", results);
-						if (traces) DoChangeNotice(e.Name.ToString());
+						DoChangeNotice(e.Name.ToString());
 
 						// set this to allow a scan to be called from above
 						ScanRequested = true;

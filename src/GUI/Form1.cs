@@ -96,7 +96,7 @@ namespace IXVETRA
 
                     try
                     {
-                        allsubfolders = Directory.GetDirectories(defaultfolder.ToString(), "*.", SearchOption.AllDirectories);
+                        allsubfolders = Directory.GetDirectories(defaultfolder.ToString(), "*", SearchOption.AllDirectories);
                         if (traces)
                             et.Trace(indent, "got a list of folders in the WF", "OK");
                     }

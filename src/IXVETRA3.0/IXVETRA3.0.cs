@@ -323,10 +323,12 @@ namespace IXVETRA
             {
                 try
                 {
-                    this.mailSent = true;
+                    this.mailSent = e.Error == null && !e.Cancelled;
                     if (this.traces)
-                        this.et.Trace("Form1|SendCompletedCallback: mailsent TRUE for ", token);
-                    if (this.debugflag)
+                        this.et.Trace("Form1|SendCompletedCallback: mailsent " + this.mailSent + " for ", token);
+                    if (!this.mailSent)
+                        MessageBox.Show(e.Cancelled ? "The send was cancelled." : e.Error.Message, "The secured file could not be sent.", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    else if (this.debugflag)
                         MessageBox.Show("Form1|SendCompletedCallback: Message sent.", "Success", MessageBoxButtons.OK);
                 }
                 catch (Exception ex)

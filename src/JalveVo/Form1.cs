@@ -251,6 +251,7 @@ namespace IXVETRA
 		{
 			if(traces)et.Trace("EncryptFile: ", unencryptedfilename);
 			
+			FileStream fsOut = null;
 			try
 			{
 				int chars;
@@ -276,7 +277,7 @@ namespace IXVETRA
 				if(TripleDES)Directory.SetCurrentDirectory(defaultTripleDESworkdir);
 				else Directory.SetCurrentDirectory(defaultworkdir);
 
-				FileStream fsOut = new FileStream (fencrypt, FileMode.Create);
+				fsOut = new FileStream (fencrypt, FileMode.Create);
 
 				if(!TripleDES)//do the AES algorithm
 				{
@@ -341,7 +342,8 @@ namespace IXVETRA
 			}
 			catch
 			{
-				if(debugflag)MessageBox.Show("Encryption has failed!", "Error",
+				if(fsOut != null){ fsOut.Close(); File.Delete(fsOut.Name); }	// no partial output for the caller to take as encrypted
+				MessageBox.Show("Encryption has failed!", "Error",
 				MessageBoxButtons.OK, MessageBoxIcon.Error );
 			}
 
@@ -387,10 +389,11 @@ namespace IXVETRA
 
 			if(traces)et.Trace(indent, "DecryptFile", "Attempting to read the encrypted data");
 
+			FileStream fsIn = null, fsOut = null;
 			try
 			{
 				// Create the file streams to handle the input and output files
-				FileStream fsIn = new FileStream(encryptedfilename, FileMode.Open);
+				fsIn = new FileStream(encryptedfilename, FileMode.Open);
 	
 				if(!TripleDES)//Do the AES algorithm
 				{
@@ -399,7 +402,7 @@ namespace IXVETRA
 					CryptoStream encStep = new CryptoStream (fsIn, RMCrypto.CreateDecryptor(key, key), CryptoStreamMode.Read);
 					if(traces)et.Trace(indent, "DecryptFile using Rinjandael algorithm, keysize of ", RMCrypto.KeySize.ToString());
 
-					FileStream fsOut = new FileStream (unencryptedfilename, FileMode.Create);
+					fsOut = new FileStream (unencryptedfilename, FileMode.Create);
 
 					if(traces)et.Trace(indent, "DecryptFile", "writing cleartext data");
 					chars = 0;
@@ -424,7 +427,7 @@ namespace IXVETRA
 					CryptoStream encStep = new CryptoStream (fsIn, tripleDes.CreateDecryptor(key, key), CryptoStreamMode.Read);
 					if(traces)et.Trace(indent, "DecryptFile using TripleDES algorithm, keysize of ", tripleDes.KeySize.ToString());
 
-					FileStream fsOut = new FileStream (unencryptedfilename, FileMode.Create);
+					fsOut = new FileStream (unencryptedfilename, FileMode.Create);
 
 					if(traces)et.Trace(indent, "DecryptFile", "writing cleartext data");
 					chars = 0;
@@ -454,6 +457,12 @@ namespace IXVETRA
 			{
 				if(traces)et.Trace(indent, "DecryptFile() caught an IOException ", ioe.Message.ToString());
 			}
+			catch (CryptographicException ce)
+			{
+				if(traces)et.Trace(indent, "DecryptFile() caught a CryptographicException ", ce.Message.ToString());
+				fsIn.Close();
+				if(fsOut != null){ fsOut.Close(); File.Delete(fsOut.Name); }
+			}
 		}
 
 		private void OutputFileNameEn()
@@ -467,7 +476,8 @@ namespace IXVETRA
 				dotpos = foldnum +1;
 			}
 			string foutput = unencryptedfilename.Substring(foldnum+1);
-			foutput = foutput.Replace('.','_');
+			int extdot = foutput.LastIndexOf('.');	// only the extension's dot, so that the name comes back as it was
+			if(extdot >= 0)foutput = foutput.Remove(extdot, 1).Insert(extdot, "_");
 			encryptedfilename = foutput+".cry";
 			
 			if(traces)et.Trace("OutputFileNameEn: ", encryptedfilename);
@@ -492,7 +502,8 @@ namespace IXVETRA
 				{
 					string foutput = encryptedfilename.Substring(0,(encryptedfilename.Length - 4));
 					foutput = foutput.Substring(dotpos);
-					unencryptedfilename = foutput.Replace('_','.');
+					int extmark = foutput.LastIndexOf('_');	// the extension's dot, as OutputFileNameEn marked it
+					unencryptedfilename = extmark < 0 ? foutput : foutput.Remove(extmark, 1).Insert(extmark, ".");
 				}
 				catch(ArgumentOutOfRangeException aoor)
 				{

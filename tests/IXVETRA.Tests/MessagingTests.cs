@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 namespace IXVETRA.Tests
@@ -114,6 +117,7 @@ namespace IXVETRA.Tests
                 Child.Run("MessagingTests.Respond", bob, mail.Env);
                 Child.Run("MessagingTests.SendFile", alice, mail.Env);
                 Child.Run("MessagingTests.ReceiveFile", bob, mail.Env);
+                Child.Run("MessagingTests.SendFileUnsent", alice, mail.Env);
                 Assert.Equal(Encoding.UTF8.GetBytes("quarterly numbers"),
                     File.ReadAllBytes(Path.Combine(bob, "My Vault", "My WatchFolder", "report.txt")));
             }
@@ -151,9 +155,16 @@ namespace IXVETRA.Tests
         {
             Ui ui = Flow.FirstRun(f => Flow.Mail(f, "bob@example.org"))
                 .OnMessage("A set of credentials was detected")
+                .OnMessage("A set of credentials was detected")
                 .On<ChallengeResponse>(f => Ui.Click(f, "acceptButton"))
                 .OnMessage("Response was successful.");
-            ui.Start(main => Arrives(ui, ".cry0"));
+            ui.Start(main =>
+            {
+                string damaged = Path.Combine(Flow.WatchFolder, "19990101000000.cry0");
+                File.WriteAllBytes(damaged, new byte[16]);
+                Ui.WaitFor(() => !File.Exists(damaged) && !File.Exists(Flow.Vault(true, "~work", "19990101000000.cry0")), "the damaged challenge to be dropped");
+                Arrives(ui, ".cry0");
+            });
         }
 
         static void SendFile()
@@ -164,6 +175,27 @@ namespace IXVETRA.Tests
                 .OnFile(Flow.Vault(false, "TEXTFILES", "report_txt.cry"))
                 .OnMessage("The secured file has been sent.");
             ui.Start(main => Arrives(ui, ".cry2"));
+        }
+
+        static void SendFileUnsent()
+        {
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            string port = ((IPEndPoint)closed.LocalEndpoint).Port.ToString();
+            closed.Stop();
+            Ui ui = Flow.Restart()
+                .OnMessage("A response to your request to accept a file has been received.")
+                .OnMessage("Next, you will choose the file to send to bob@example.org")
+                .OnFile(Flow.Vault(false, "TEXTFILES", "report_txt.cry"))
+                .OnMessage("The secured file could not be sent.");
+            ui.Start(main =>
+            {
+                Registry.CurrentUser.OpenSubKey(@"Software\IXVETRA3.0", true).SetValue("SMTPport", Ui.Call(main, "Encode", port));
+                string response = Mailbox.SaveAttachment(".cry2", Path.Combine(Flow.Home, "mail"));
+                File.Delete(Flow.Vault(true, "~work", Path.GetFileName(response)));    // left by its first delivery
+                File.Copy(response, Path.Combine(Flow.WatchFolder, Path.GetFileName(response)));
+                Ui.WaitFor(() => ui.Answered, "the .cry2 to be processed", 60);
+            });
         }
 
         static void ReceiveFile()

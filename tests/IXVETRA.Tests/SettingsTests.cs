@@ -173,9 +173,9 @@ namespace IXVETRA.Tests
                 .On<HelpForm>(f => Ui.Click(f, "okButton"))
                 .On<AboutBox>(f => Ui.Click(f, "okButton"))
                 .On<AtRisk>(f => Ui.Click(f, "okButton"))
+                .On<ChangeNotice>(f => Ui.Click(f, "okButton"))
                 .EnterPassword()
                 .OnMessage("Traces have been activated.")
-                .On<ChangeNotice>(f => Ui.Click(f, "okButton"))
                 .OnMessage("Traces have been de-activated.");
             ui.Start(main =>
             {
@@ -191,6 +191,7 @@ namespace IXVETRA.Tests
 
                 Flow.OpenMenu(main);
                 Ui.Call(main, "AtRiskTimer_Tick", main, EventArgs.Empty);
+                Ui.Call(main, "OnChanged", main, new FileSystemEventArgs(WatcherChangeTypes.Changed, Flow.WatchFolder, "note.txt"));
 
                 Ui.Call(main, "PasswordTimer_Tick", main, EventArgs.Empty);
                 Assert.True((bool)Ui.Get(main, "PasswordExpired"));

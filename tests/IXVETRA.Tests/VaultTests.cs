@@ -25,11 +25,12 @@ namespace IXVETRA.Tests
         static void Scan()
         {
             PutDocuments();
+            Flow.Put(Path.Combine("v1.0", "plan.txt"), "in a folder with a dot");
             Flow.FirstRun().Start(main =>
             {
-                Assert.Equal("2 files at risk, click to lock them.", Flow.OpenMenu(main));
+                Assert.Equal("3 files at risk, click to lock them.", Flow.OpenMenu(main));
                 File.Delete(Path.Combine(Flow.WatchFolder, "report.txt"));
-                Assert.Equal("1 file at risk, click to lock it.", Flow.OpenMenu(main));
+                Assert.Equal("2 files at risk, click to lock them.", Flow.OpenMenu(main));
             });
         }
 
@@ -42,15 +43,21 @@ namespace IXVETRA.Tests
         static void AesLockAndUnlock()
         {
             PutDocuments();
+            Flow.Put("my_notes.txt", "an underscore");
             Ui ui = Flow.FirstRun()
+                .OnMessage("Encryption has failed!")
                 .EnterPin()
-                .On<ShowVault>(f => Flow.Choose(f, "vaultListBox", "report_txt.cry", "unlockButton"))
+                .On<ShowVault>(f => Flow.Choose(f, "vaultListBox", "my_notes_txt.cry", "unlockButton"))
                 .EnterPassword("Wrong1234")
                 .OnMessage("Invalid or incorrect password")
                 .On<HintRecovery>(f => { Ui.Set(f, "answer1TextBox", Flow.HintAnswer); Ui.Click(f, "okButton"); })
                 .OnMessage("Here is your password");
             ui.Start(main =>
             {
+                using (File.Open(Path.Combine(Flow.WatchFolder, "report.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+                    Ui.Menu(main, "secureItemsAtRiskToolStripMenuItem");     // held open elsewhere: it cannot be read
+                Assert.Equal("quarterly numbers", File.ReadAllText(Path.Combine(Flow.WatchFolder, "report.txt")));
+                Assert.False(File.Exists(Flow.Vault(false, "TEXTFILES", "report_txt.cry")));
                 Ui.Menu(main, "secureItemsAtRiskToolStripMenuItem");
                 Assert.True(File.Exists(Flow.Vault(false, "TEXTFILES", "report_txt.cry")));
                 Assert.True(File.Exists(Flow.Vault(false, "WORDDOCS", "letter_doc.cry")));
@@ -59,7 +66,7 @@ namespace IXVETRA.Tests
                 Assert.NotEqual("quarterly numbers", File.ReadAllText(Flow.Vault(false, "TEXTFILES", "report_txt.cry")));
 
                 Ui.Menu(main, "lockedToolStripMenuItem");
-                Assert.Equal("quarterly numbers", File.ReadAllText(Path.Combine(Flow.WatchFolder, "report.txt")));
+                Assert.Equal("an underscore", File.ReadAllText(Path.Combine(Flow.WatchFolder, "my_notes.txt")));
             });
         }
 
@@ -74,6 +81,9 @@ namespace IXVETRA.Tests
             PutDocuments();
             Ui ui = Flow.FirstRun(f => { Ui.Check(f, "tripleDesRadioButton", true); Ui.Check(f, "cvdsCheckBox", true); })
                 .EnterPin()
+                .On<ShowVault>(f => Flow.Choose(f, "vaultListBox", "report_txt.cry", "unlockButton"))
+                .EnterPassword()
+                .EnterPin()
                 .On<ShowVault>(f => Flow.Choose(f, "vaultListBox", "letter_doc.cry", "unlockButton"))
                 .EnterPassword();
             ui.Start(main =>
@@ -82,6 +92,14 @@ namespace IXVETRA.Tests
                 Assert.True(File.Exists(Flow.Vault(true, "TEXTFILES", "report_txt.cry")));
                 Assert.True(File.Exists(Flow.Vault(true, "WORDDOCS", "letter_doc.cry")));
                 Assert.False(Directory.Exists(Flow.Vault(false, "TEXTFILES")));
+
+                string damaged = Flow.Vault(true, "TEXTFILES", "report_txt.cry");
+                byte[] bytes = File.ReadAllBytes(damaged);
+                bytes[bytes.Length - 1] ^= 0x55;
+                File.WriteAllBytes(damaged, bytes);
+                Ui.Menu(main, "lockedToolStripMenuItem");
+                Assert.False(File.Exists(Path.Combine(Flow.WatchFolder, "TEXTFILES", "report.txt")));
+                Assert.Empty(Directory.GetFiles(Flow.Vault(true, "~work")));
 
                 Ui.Menu(main, "lockedToolStripMenuItem");
                 Assert.Equal("dear sir", File.ReadAllText(Path.Combine(Flow.WatchFolder, "WORDDOCS", "letter.doc")));
@@ -134,7 +152,10 @@ namespace IXVETRA.Tests
         {
             string outside = Path.Combine(Flow.Home, "plan.txt");
             File.WriteAllText(outside, "the plan");
-            Ui ui = Flow.FirstRun().OnMessage("Do you want to secure this document now?", "Yes");
+            string locked = Path.Combine(Flow.Home, "old_txt.cry");
+            File.WriteAllText(locked, "locked before");
+            Ui ui = Flow.FirstRun().OnMessage("Do you want to secure this document now?", "Yes")
+                .OnMessage("Could not move file from source location");
             ui.Start(main =>
             {
                 DataObject text = new DataObject(DataFormats.Text, "just text");
@@ -142,13 +163,15 @@ namespace IXVETRA.Tests
                 Ui.Call(main, "OnDragEnter", enter);
                 Assert.Equal(DragDropEffects.None, enter.Effect);
 
-                DataObject files = new DataObject(DataFormats.FileDrop, new string[] { outside });
+                File.WriteAllText(Flow.Vault(false, "old_txt.cry"), "already in the vault");
+                DataObject files = new DataObject(DataFormats.FileDrop, new string[] { locked, outside });
                 enter = new DragEventArgs(files, 0, 0, 0, DragDropEffects.All, DragDropEffects.None);
                 Ui.Call(main, "OnDragEnter", enter);
                 Assert.Equal(DragDropEffects.Copy, enter.Effect);
                 Ui.Call(main, "OnDragDrop", new DragEventArgs(files, 0, 0, 0, DragDropEffects.All, DragDropEffects.Copy));
                 Assert.True(File.Exists(Flow.Vault(false, "TEXTFILES", "plan_txt.cry")));
                 Assert.False(File.Exists(outside));
+                Assert.Equal("already in the vault", File.ReadAllText(Flow.Vault(false, "old_txt.cry")));
             });
         }
 

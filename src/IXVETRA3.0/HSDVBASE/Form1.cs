@@ -88,8 +88,15 @@ namespace IXVETRA
                             switch (theext)
                             {
                                 case ".cry":
-                                    File.Move(currentfilepath, Path.Combine(defaultvaultdir.ToString(), longname));
-                                    if (traces) et.Trace("Form1_DragDrop", "An encrypted document was moved into Vault");
+                                    try
+                                    {
+                                        File.Move(currentfilepath, Path.Combine(defaultvaultdir.ToString(), longname));
+                                        if (traces) et.Trace("Form1_DragDrop", "An encrypted document was moved into Vault");
+                                    }
+                                    catch (Exception erm)
+                                    {
+                                        MessageBox.Show(erm.Message.ToString(), "Could not move file from source location");
+                                    }
                                     break;
 
                                 case "cry0":
@@ -105,13 +112,27 @@ namespace IXVETRA
                                     break;
 
                                 case "cry2":
-                                    File.Move(currentfilepath, Path.Combine(defaultfolder.ToString(), longname));
-                                    if (traces) et.Trace("Form1_DragDrop", "A response to challenge was moved into WF");
+                                    try
+                                    {
+                                        File.Move(currentfilepath, Path.Combine(defaultfolder.ToString(), longname));
+                                        if (traces) et.Trace("Form1_DragDrop", "A response to challenge was moved into WF");
+                                    }
+                                    catch (Exception erm)
+                                    {
+                                        MessageBox.Show(erm.Message.ToString(), "Could not move file from source location");
+                                    }
                                     break;
 
                                 case "cry3":
-                                    File.Move(currentfilepath, Path.Combine(defaultfolder.ToString(), longname));
-                                    if (traces) et.Trace("Form1_DragDrop", "A secured file was moved into WF");
+                                    try
+                                    {
+                                        File.Move(currentfilepath, Path.Combine(defaultfolder.ToString(), longname));
+                                        if (traces) et.Trace("Form1_DragDrop", "A secured file was moved into WF");
+                                    }
+                                    catch (Exception erm)
+                                    {
+                                        MessageBox.Show(erm.Message.ToString(), "Could not move file from source location");
+                                    }
                                     break;
 
                                 default: // if in question, lock it

@@ -250,9 +250,10 @@ namespace IXVETRA
 
                     if (traces) et.Trace(indent, "DecryptCredentials ", "Got the decrypt key");
 
+                    FileStream FS = null, FW = null;
                     try
                     {
-                        FileStream FS = new FileStream(encryptedfilename, FileMode.Open);
+                        FS = new FileStream(encryptedfilename, FileMode.Open);
 
                         TripleDESCryptoServiceProvider DES = new TripleDESCryptoServiceProvider();
 
@@ -261,7 +262,7 @@ namespace IXVETRA
 
                         if (traces) et.Trace(indent, "DecryptFile using TripleDES algorithm, keysize of ", DES.KeySize.ToString()); // instrumentation
 
-                        FileStream FW = new FileStream(unencryptedfilename, FileMode.Create);
+                        FW = new FileStream(unencryptedfilename, FileMode.Create);
 
 
 
@@ -290,6 +291,12 @@ namespace IXVETRA
                     catch (IOException e)
                     {
                         if (traces) et.Trace(indent, "DecryptCredentials () caught an IOException ", e.Message.ToString());
+                    }
+                    catch (CryptographicException CE)
+                    {
+                        if (traces) et.Trace(indent, "DecryptCredentials () caught a CryptographicException ", CE.Message.ToString());
+                        FS.Close();
+                        if (FW != null) { FW.Close(); File.Delete(FW.Name); }
                     }
 
 
@@ -423,9 +430,10 @@ namespace IXVETRA
 
                     if (traces) et.Trace(indent, "Processing response to challenge ", "Got the decrypt key");
 
+                    FileStream FS = null, FW = null;
                     try
                     {
-                        FileStream FS = new FileStream(encryptedfilename, FileMode.Open);
+                        FS = new FileStream(encryptedfilename, FileMode.Open);
                         if (traces) et.Trace(indent, "opened filestream", encryptedfilename); // instrumentation
                         TripleDESCryptoServiceProvider DES = new TripleDESCryptoServiceProvider();
 
@@ -434,7 +442,7 @@ namespace IXVETRA
 
                         if (traces) et.Trace(indent, "Processing response to challenge using TripleDES algorithm, keysize of ", DES.KeySize.ToString()); // instrumentation
 
-                        FileStream FW = new FileStream(unencryptedfilename, FileMode.Create);
+                        FW = new FileStream(unencryptedfilename, FileMode.Create);
 
 
 
@@ -463,6 +471,12 @@ namespace IXVETRA
                     catch (IOException e)
                     {
                         if (traces) et.Trace(indent, "Processing response to challenge () caught an IOException ", e.Message.ToString());
+                    }
+                    catch (CryptographicException CE)
+                    {
+                        if (traces) et.Trace(indent, "Processing response to challenge () caught a CryptographicException ", CE.Message.ToString());
+                        FS.Close();
+                        if (FW != null) { FW.Close(); File.Delete(FW.Name); }
                     }
 
                     if (traces) et.Trace(indent, "Processing RESPONDANT credentials from ", unencryptedfilename);
@@ -596,6 +610,7 @@ namespace IXVETRA
                                 {
                                         smtp.SendCompleted +=new SendCompletedEventHandler(SendCompletedCallback);
                                         string userState = "Sending secure file";
+                                        mailSent = false;
                                         smtp.SendAsync(mymail, userState);
                                         ProgressForm PF1 = new ProgressForm();
                                         PF1.SetupAndShow(this, "Sending Secure File...", true,true);
@@ -626,8 +641,8 @@ namespace IXVETRA
                                             }
                                         }
                                         if (!owncancel)PF1.Finish();
-                                            if (traces) et.Trace(indent, "Process File, after smtp.Send call with attached .cry2 file", "successfully sent secure file");
-                                            MessageBox.Show("The secured file has been sent.", "Successful transmission", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                            if (traces) et.Trace(indent, "Process File, after smtp.Send call with attached .cry2 file", mailSent ? "successfully sent secure file" : "secure file was not sent");
+                                            if (mailSent) MessageBox.Show("The secured file has been sent.", "Successful transmission", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                    
 
 							    }
@@ -842,7 +857,8 @@ namespace IXVETRA
                                     string newname = encryptedfilename.Substring(0, encryptedfilename.Length - 9);
 		
                                     newname = newname.Substring(startpos);
-                                    unencryptedfilename = newname.Replace('_', '.');
+                                    int extmark = newname.LastIndexOf('_');    // the extension's dot, as OutputFileNameEn marked it
+                                    unencryptedfilename = extmark < 0 ? newname : newname.Remove(extmark, 1).Insert(extmark, ".");
                                     if (traces) et.Trace(indent, "Newly named file is", unencryptedfilename);
                                     System.IO.File.Copy(atargetdest, unencryptedfilename,true);
                                     string destinationtomove;
