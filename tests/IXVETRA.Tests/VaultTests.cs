@@ -186,7 +186,8 @@ namespace IXVETRA.Tests
             Flow.FirstRun().Start(main =>
             {
                 Assert.Equal(0, Ui.Get(main, "FilesAtRisk"));
-                Flow.Put("new.txt", "fresh");
+                File.WriteAllText(Path.Combine(Flow.Home, "new.txt"), "fresh");    // saved, then moved in: Mono reports a write's change before its creation
+                File.Move(Path.Combine(Flow.Home, "new.txt"), Path.Combine(Flow.WatchFolder, "new.txt"));
                 Ui.WaitFor(() => (int)Ui.Get(main, "FilesAtRisk") == 1, "the scan after the file was created");
                 File.Delete(Path.Combine(Flow.WatchFolder, "new.txt"));
                 Ui.WaitFor(() => (int)Ui.Get(main, "FilesAtRisk") == 0, "the scan after the file was deleted");
