@@ -156,12 +156,12 @@ namespace IXVETRA
         #region Contacts and KeyRing
         private void contactsKeyRingToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            KeyRing ccnn = new KeyRing();
-            ccnn.ShowDialog();
+            KeyRing keyring = new KeyRing();
+            keyring.ShowDialog();
 
-            if (ccnn.UserInput != null)
+            if (keyring.UserInput != null)
             {
-                string paramList = ccnn.UserInput;
+                string paramList = keyring.UserInput;
 
                 string[] contactparts;
                 char[] delims = { '|' };

@@ -13,8 +13,8 @@ namespace IXVETRA
 		{
 			if(traces)et.Trace("GetWatchFolder - entry parm:", filename);
 
-			int foldnum = 0;
-			int dotpos = 0;
+			int lastdot = 0;
+			int searchstart = 0;
 			
 			string cbstatus = ckbxstatus.ToString();
 			
@@ -26,13 +26,13 @@ namespace IXVETRA
 			if(wholeFilename.Contains("."))
 			{
 
-				while(wholeFilename.IndexOf(".", dotpos) !=-1)
+				while(wholeFilename.IndexOf(".", searchstart) !=-1)
 				{
-					foldnum = wholeFilename.IndexOf(".", dotpos);
-					dotpos = foldnum +1;
+					lastdot = wholeFilename.IndexOf(".", searchstart);
+					searchstart = lastdot +1;
 				}
 
-				string estring = wholeFilename.Substring(foldnum, (wholeFilename.Length - foldnum));
+				string estring = wholeFilename.Substring(lastdot, (wholeFilename.Length - lastdot));
 				string eUstring = estring.ToUpper();
 
 				if (eUstring == ".DB" && cbstatus.Substring(5,1) == "1"){return 6;}
@@ -467,15 +467,15 @@ namespace IXVETRA
 
 		private void OutputFileNameEn()
 		{
-			int foldnum = 0;
-			int dotpos = 0;
+			int lastseparator = 0;
+			int namestart = 0;
 			
-			while(unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, dotpos) !=-1)
+			while(unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, namestart) !=-1)
 			{
-				foldnum = unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, dotpos);
-				dotpos = foldnum +1;
+				lastseparator = unencryptedfilename.IndexOf(Path.DirectorySeparatorChar, namestart);
+				namestart = lastseparator +1;
 			}
-			string foutput = unencryptedfilename.Substring(foldnum+1);
+			string foutput = unencryptedfilename.Substring(lastseparator+1);
 			int extdot = foutput.LastIndexOf('.');	// only the extension's dot, so that the name comes back as it was
 			if(extdot >= 0)foutput = foutput.Remove(extdot, 1).Insert(extdot, "_");
 			encryptedfilename = foutput+".cry";
@@ -486,13 +486,13 @@ namespace IXVETRA
 		{
 			if(traces)et.Trace("OutputFileNameDe", "Entering module");
 
-			int foldnum = 0;
-			int dotpos = 0;
+			int lastseparator = 0;
+			int namestart = 0;
 			
-			while(encryptedfilename.IndexOf(Path.DirectorySeparatorChar, dotpos) !=-1)
+			while(encryptedfilename.IndexOf(Path.DirectorySeparatorChar, namestart) !=-1)
 			{
-				foldnum = encryptedfilename.IndexOf(Path.DirectorySeparatorChar, dotpos);
-				dotpos = foldnum +1;
+				lastseparator = encryptedfilename.IndexOf(Path.DirectorySeparatorChar, namestart);
+				namestart = lastseparator +1;
 			}
 
 			if(traces)et.Trace(indent, "OutputFileNameDe is transposing filename chars for", encryptedfilename);
@@ -501,7 +501,7 @@ namespace IXVETRA
 				try
 				{
 					string foutput = encryptedfilename.Substring(0,(encryptedfilename.Length - 4));
-					foutput = foutput.Substring(dotpos);
+					foutput = foutput.Substring(namestart);
 					int extmark = foutput.LastIndexOf('_');	// the extension's dot, as OutputFileNameEn marked it
 					unencryptedfilename = extmark < 0 ? foutput : foutput.Remove(extmark, 1).Insert(extmark, ".");
 				}

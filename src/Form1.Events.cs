@@ -163,13 +163,13 @@ namespace IXVETRA
 							e.FullPath);
 
 			int period_marker = 0,
-				m = 0;
+				searchstart = 0;
 
 			string ckbxcurrent = ckbxstatus.ToString(),
-				scan;
+				filename;
 			bool add2results = false;
 
-			scan = e.FullPath;  //store the filename
+			filename = e.FullPath;  //store the filename
 
 			// are we being click-spammed with duplicates?
 			if (HasBeenNotified.Contains(e.FullPath.ToString()))
@@ -185,19 +185,19 @@ namespace IXVETRA
 								e.FullPath);
 
 				if (debugflag)
-					MessageBox.Show(scan, "is the name of the document detected by OnChange event.");
+					MessageBox.Show(filename, "is the name of the document detected by OnChange event.");
 
 				// step 1:
 				// check for vulnerable file types to avoid spurrious responses to non-vulnerable changes, separated for readability
-				if (scan.Contains("."))
+				if (filename.Contains("."))
 				{
-					while ((scan.IndexOf(".", m)) != -1)
+					while ((filename.IndexOf(".", searchstart)) != -1)
 					{
-						period_marker = scan.IndexOf(".", m);
-						m = period_marker + 1;
+						period_marker = filename.IndexOf(".", searchstart);
+						searchstart = period_marker + 1;
 					}
 					string filetype = null;
-					filetype = scan.Substring(period_marker, (scan.Length - period_marker));
+					filetype = filename.Substring(period_marker, (filename.Length - period_marker));
 
 					string ftype = filetype.ToUpper();
 
@@ -587,16 +587,16 @@ namespace IXVETRA
 			//smtpport
 			RegistryKey key10 = Registry.CurrentUser;
 			RegistryKey subkey10 = key10.OpenSubKey("Software\\IXVETRA3.0", false);
-			object logregvalue = subkey10.GetValue("SMTPport");
-			this.smtpport = Decode((string)logregvalue);
+			object smtpportregvalue = subkey10.GetValue("SMTPport");
+			this.smtpport = Decode((string)smtpportregvalue);
 			if (traces) et.Trace(indent, this.smtpport,
 							"SMTP port value from registry");
 
 			// SSL
 			RegistryKey key11 = Registry.CurrentUser;
 			RegistryKey subkey11 = key11.OpenSubKey("Software\\IXVETRA3.0", false);
-			object logregvalue1 = subkey11.GetValue("SSL");
-			string sslval = Decode((string)logregvalue1);
+			object sslregvalue = subkey11.GetValue("SSL");
+			string sslval = Decode((string)sslregvalue);
 			if (traces) et.Trace(indent, sslval,
 							"was registry SSL setting");
 			if (sslval == "True")
@@ -619,8 +619,8 @@ namespace IXVETRA
 			// policy - bit encoded checkbox status string
 			RegistryKey key12 = Registry.CurrentUser;
 			RegistryKey subkey12 = key12.OpenSubKey("Software\\IXVETRA3.0", false);
-			object docregvalue = subkey12.GetValue("Policy");
-			string curvalstring = Decode((string)docregvalue);
+			object policyregvalue = subkey12.GetValue("Policy");
+			string curvalstring = Decode((string)policyregvalue);
 			if (traces) et.Trace(indent, curvalstring,
 							"doc_policy from registry");
 
@@ -633,8 +633,8 @@ namespace IXVETRA
 			//custom strings
 			RegistryKey key13 = Registry.CurrentUser;
 			RegistryKey subkey13 = key13.OpenSubKey("Software\\IXVETRA3.0", false);
-			object cyregvalue = subkey13.GetValue("CustomStrings");
-			string customstringvalue = (string)cyregvalue;
+			object customregvalue = subkey13.GetValue("CustomStrings");
+			string customstringvalue = (string)customregvalue;
 
 			if (customstringvalue != null)
 			{
@@ -656,8 +656,8 @@ namespace IXVETRA
 			//audit retention
 			RegistryKey key14 = Registry.CurrentUser;
 			RegistryKey subkey14 = key14.OpenSubKey("Software\\IXVETRA3.0", false);
-			object ayregvalue = subkey14.GetValue("AuditRetention");
-			string auditretn = (string)ayregvalue;
+			object auditregvalue = subkey14.GetValue("AuditRetention");
+			string auditretn = (string)auditregvalue;
 			if (traces) et.Trace(indent, auditretn,
 							"Audit Retention setting from registry");
 
@@ -677,8 +677,8 @@ namespace IXVETRA
 			//autolock
 			RegistryKey key15 = Registry.CurrentUser;
 			RegistryKey subkey15 = key15.OpenSubKey("Software\\IXVETRA3.0", false);
-			object laregvalue = subkey15.GetValue("AutoLock");
-			string autolock = (string)laregvalue;
+			object autolockregvalue = subkey15.GetValue("AutoLock");
+			string autolock = (string)autolockregvalue;
 			if (traces) et.Trace(indent, autolock,
 							"AutoLock setting from registry");
 
@@ -726,8 +726,8 @@ namespace IXVETRA
 			//password timeout
 			RegistryKey key18 = Registry.CurrentUser;
 			RegistryKey subkey18 = key18.OpenSubKey("Software\\IXVETRA3.0", false);
-			object kpregvalue = subkey18.GetValue("PasswordTimeout");
-			string pwdto = (string)kpregvalue;
+			object timeoutregvalue = subkey18.GetValue("PasswordTimeout");
+			string pwdto = (string)timeoutregvalue;
 			if (traces) et.Trace(indent, pwdto,
 							"Password Timeout setting from registry");
 
@@ -738,8 +738,8 @@ namespace IXVETRA
 			//PIN for Message
 			RegistryKey key19 = Registry.CurrentUser;
 			RegistryKey subkey19 = key19.OpenSubKey("Software\\IXVETRA3.0", false);
-			object pvalue = subkey19.GetValue("PIN4Msgs");
-			string ckbxpin = (string)pvalue;
+			object pin4msgsregvalue = subkey19.GetValue("PIN4Msgs");
+			string ckbxpin = (string)pin4msgsregvalue;
 			if (string.IsNullOrEmpty(ckbxpin)) ckbxpin = "False";
 
 			switch (ckbxpin)
@@ -827,9 +827,9 @@ namespace IXVETRA
 				if (traces)
 					et.Trace(indent, lastxyvalue, "Last X,Y setting from registry");
 
-				string[] fi = lastxyvalue.Split(',');
-				this.Top = (Int16)Convert.ToInt16(fi[0]);
-				this.Left = (Int16)Convert.ToInt16(fi[1]);
+				string[] lastxy = lastxyvalue.Split(',');
+				this.Top = (Int16)Convert.ToInt16(lastxy[0]);
+				this.Left = (Int16)Convert.ToInt16(lastxy[1]);
 			}
 
 
@@ -847,8 +847,8 @@ namespace IXVETRA
 			if (this.PIN4Msgs)
 			{
 				PIN pinform = new PIN();
-				DialogResult pinformformresult = pinform.ShowDialog();
-				if (pinformformresult == DialogResult.OK)
+				DialogResult pinformresult = pinform.ShowDialog();
+				if (pinformresult == DialogResult.OK)
 				{
 					string input = pinform.PINcode;
 					if (input == this.PinCode)
@@ -960,8 +960,8 @@ namespace IXVETRA
 			if (this.PIN4Msgs)
 			{
 				PIN pinform = new PIN();
-				DialogResult pinformformresult = pinform.ShowDialog();
-				if (pinformformresult == DialogResult.OK)
+				DialogResult pinformresult = pinform.ShowDialog();
+				if (pinformresult == DialogResult.OK)
 				{
 					string input = pinform.PINcode;
 					if (input == this.PinCode)

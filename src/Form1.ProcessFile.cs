@@ -55,17 +55,17 @@ namespace IXVETRA
                             if (traces) et.Trace(indent, "processing file:", path);
                         }
 
-            GSNAP sn = new GSNAP();
-            string[] c = new string[2];
-            string f = sn.GetShortNameAndPath(path,traces);
-            string intext = f;
+            GSNAP gsnap = new GSNAP();
+            string[] subs = new string[2];
+            string gsnapvalues = gsnap.GetShortNameAndPath(path,traces);
+            string intext = gsnapvalues;
 
-            c = intext.Split('|');
+            subs = intext.Split('|');
 
-            string filepath = c[0];
-            string cleartext = c[0];
-            string cleartarget = Path.Combine(defaultTripleDESworkdir, c[1]);
-            if (System.IO.File.Exists(cleartarget))
+            string filepath = subs[0];
+            string folder = subs[0];
+            string issuedchallengepath = Path.Combine(defaultTripleDESworkdir, subs[1]);
+            if (System.IO.File.Exists(issuedchallengepath))
             {
                 MessageBox.Show("This is a challenge issued from this device.  Processing will not continue and challenge will be cancelled.", "Problem encountered", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 try
@@ -80,7 +80,7 @@ namespace IXVETRA
                 return;
             }
 
-            string intextstripped = cleartext.Replace(defaultfolder.ToString(), "");
+            string intextstripped = folder.Replace(defaultfolder.ToString(), "");
             if (intextstripped != "")
             {
                 if (intextstripped.Substring(0, 1) == Path.DirectorySeparatorChar.ToString()) intextstripped = intextstripped.Remove(0, 1);
@@ -137,8 +137,8 @@ namespace IXVETRA
 
             if (path.Contains(".cry0"))
             {
-                cleartarget = Path.Combine(defaultTripleDESworkdir, c[1]);
-                if (System.IO.File.Exists(cleartarget))
+                issuedchallengepath = Path.Combine(defaultTripleDESworkdir, subs[1]);
+                if (System.IO.File.Exists(issuedchallengepath))
                 {
                     if (traces) MessageBox.Show("This is a challenge issued from this device.  Processing will not continue and challenge will be deleted from WatchFolder.", "Problem encountered", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     try
@@ -155,7 +155,7 @@ namespace IXVETRA
 
                 if (traces) et.Trace(".CRY0 PROCESSING for", path);
                 string senttimestamp, timestamp;
-                senttimestamp = c[1];
+                senttimestamp = subs[1];
                 if (traces) et.Trace(indent, "senttimestamp is", senttimestamp);
                 timestamp = senttimestamp.Substring(0, senttimestamp.Length - 5);
                 if (traces) et.Trace(indent, "timestamp is", timestamp);
@@ -373,7 +373,7 @@ namespace IXVETRA
             {
                 if (traces) et.Trace(".CRY2 file detected ",path);
                 string senttimestamp, timestamp;
-                senttimestamp = c[1];
+                senttimestamp = subs[1];
                 if (traces) et.Trace(indent, "senttimestamp", senttimestamp); // instrumentation
                 timestamp = senttimestamp.Substring(0, senttimestamp.Length - 5);
                 if (traces) et.Trace(indent, "timestamp",timestamp); // instrumentation
@@ -535,19 +535,19 @@ namespace IXVETRA
                         }
 
                         encryptedfilename = "";
-                        OpenFileDialog openpwin = new OpenFileDialog();
+                        OpenFileDialog openfiledialog = new OpenFileDialog();
 
 
-                        openpwin.FileName = "";
-                        openpwin.ShowHelp = true;
-                        openpwin.Multiselect = false;
-                        openpwin.DefaultExt = "encrypted files | *.cry";
-                        openpwin.Filter = "encrypted files | *.cry";
-                        openpwin.InitialDirectory = defaultvaultdir;
-                        openpwin.Title = "Select a file to transmit securely.";
+                        openfiledialog.FileName = "";
+                        openfiledialog.ShowHelp = true;
+                        openfiledialog.Multiselect = false;
+                        openfiledialog.DefaultExt = "encrypted files | *.cry";
+                        openfiledialog.Filter = "encrypted files | *.cry";
+                        openfiledialog.InitialDirectory = defaultvaultdir;
+                        openfiledialog.Title = "Select a file to transmit securely.";
                         if (traces) et.Trace(indent, "OpenFileDialog parms set for: ", defaultvaultdir);
                         if (traces) et.Trace(indent, "OpenFileDialog call for: ", defaultvaultdir);
-                        DialogResult dresult = openpwin.ShowDialog();
+                        DialogResult dresult = openfiledialog.ShowDialog();
 
                         if (dresult == DialogResult.OK)
                         {
@@ -555,7 +555,7 @@ namespace IXVETRA
                             encryptedfilename = "";
                             password = IXVETRAPassword.ToString();
 
-                            string[] fnames = openpwin.FileNames;
+                            string[] fnames = openfiledialog.FileNames;
                             if (traces) et.Trace("USER chose file to transmit:", fnames[0].ToString());
                             UnLockAFile(fnames[0].ToString());
                             if (traces) et.Trace("back from UnLockAFile for ", fnames[0].ToString());
@@ -779,7 +779,7 @@ namespace IXVETRA
                 unencryptedfilename = atargetdest;
                 if (traces) et.Trace(indent, "unencryptedfilename is", unencryptedfilename);
 
-                bool drestore = TripleDES;  //save setting to restore it on completion
+                bool previousTripleDES = TripleDES;  //save setting to restore it on completion
                 TripleDES = true;			//always set to true when in the AES to 3des mode
                 
                 
@@ -876,7 +876,7 @@ namespace IXVETRA
                             }
                             if (traces) et.Trace(indent, "Newly named file is", unencryptedfilename);
 
-                            TripleDES = drestore;
+                            TripleDES = previousTripleDES;
 
                             System.IO.Directory.SetCurrentDirectory(defaultfolder.ToString());				//shred the .cry3 file
                             string cpath = encryptedfilename;

@@ -16,43 +16,43 @@ namespace IXVETRA
         {
             if (traces) et.Trace("Form1_DragDrop", "document dropped in our laps!");
             
-            DialogResult TogetherNow;
+            DialogResult dropresponse;
 
             if (PromptOnDrop)
-                TogetherNow = MessageBox.Show("Do you want to secure this document now?", "Document detected", MessageBoxButtons.YesNoCancel,
+                dropresponse = MessageBox.Show("Do you want to secure this document now?", "Document detected", MessageBoxButtons.YesNoCancel,
                                                   MessageBoxIcon.Question, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
             else
-                TogetherNow = DialogResult.Yes;
+                dropresponse = DialogResult.Yes;
             
-            if (TogetherNow == DialogResult.Yes)
+            if (dropresponse == DialogResult.Yes)
             {
                 // EXTERNAL
                 if (e.Data.GetDataPresent(DataFormats.FileDrop))
                 {
                     string[] paths = (string[])e.Data.GetData(DataFormats.FileDrop);
-                    foreach (string filePaths in paths)
+                    foreach (string filePath in paths)
                     {
-                        FileInfo fi = new FileInfo(filePaths);
-                        string currentfilepath = filePaths;
+                        FileInfo fi = new FileInfo(filePath);
+                        string currentfilepath = filePath;
                         if (traces) et.Trace("ProcessFile entry with:", currentfilepath);
 
                         // Get the GS8.3 file name and path to value properly as GSNAP does
-                        GSNAP gs84 = new GSNAP();
+                        GSNAP gsnap = new GSNAP();
                         string[] subs = new string[2];
-                        string gsnapvalues = gs84.GetShortNameAndPath(currentfilepath, traces);
+                        string gsnapvalues = gsnap.GetShortNameAndPath(currentfilepath, traces);
                         subs = gsnapvalues.Split('|');
-                        string theourpath = Path.Combine(defaultTripleDESworkdir, subs[1]);
+                        string issuedchallengepath = Path.Combine(defaultTripleDESworkdir, subs[1]);
 
                         // Don't process CRY0 challenges originating in WATCHFOLDER and dropped here
-                        if (File.Exists(theourpath))
+                        if (File.Exists(issuedchallengepath))
                         {
                             MessageBox.Show("This is a challenge issued from this device.  Processing will not continue and challenge will be cancelled.",
                                             "Problem encountered", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                             // delete the challenge without processing, wipe the response and challenge
                             try
                             {
-                                File.Delete(theourpath);
-                                if (traces) et.Trace("Form1_DragDrop .CRY0 file deleted: ", theourpath);
+                                File.Delete(issuedchallengepath);
+                                if (traces) et.Trace("Form1_DragDrop .CRY0 file deleted: ", issuedchallengepath);
                             }
                             catch (Exception erm)
                             {
@@ -153,7 +153,7 @@ namespace IXVETRA
 
                 }
             }
-            else if (TogetherNow == DialogResult.No)
+            else if (dropresponse == DialogResult.No)
             {
                 
                 if (traces)et.Trace(indent, "Watch Document Request", "A document was dropped into Watchfolder");
@@ -229,8 +229,8 @@ namespace IXVETRA
                                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                     AuditFile.MakeAuditEntry("SETTINGS ACCESSED", "Correct PIN code NOT provided", "FAILURE", traces);
                     // try to recover it by using hints
-                    HintRecovery todclrk2 = new HintRecovery("Use Hints to try and recover your PIN", traces, debugflag);
-                    DialogResult hr2 = todclrk2.ShowDialog();
+                    HintRecovery hintrecovery = new HintRecovery("Use Hints to try and recover your PIN", traces, debugflag);
+                    DialogResult hr2 = hintrecovery.ShowDialog();
                     if (hr2 == DialogResult.OK)
                     {
                         if (traces) et.Trace(indent, "password hints were used to allow PIN recovery",
@@ -501,8 +501,8 @@ namespace IXVETRA
                                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                     AuditFile.MakeAuditEntry("Show Vault Button Clicked", "Pin NOT Validated", "HINT RECOVERY INITIATED", traces);
                     // try to recover it by using hints
-                    HintRecovery todclrk2 = new HintRecovery("Use Hints to try and recover your PIN", traces, debugflag);
-                    DialogResult hr2 = todclrk2.ShowDialog();
+                    HintRecovery hintrecovery = new HintRecovery("Use Hints to try and recover your PIN", traces, debugflag);
+                    DialogResult hr2 = hintrecovery.ShowDialog();
                     if (hr2 == DialogResult.OK)
                     {
                         if (traces) et.Trace(indent, "password hints were used to allow PIN recovery",
@@ -572,8 +572,8 @@ namespace IXVETRA
                                         "Security Error",
                                         MessageBoxButtons.OK, MessageBoxIcon.Error);
                                     // try to recover it by using hints
-                                    HintRecovery todclrk2 = new HintRecovery("Use Hints to try and recover your password", traces, debugflag);
-                                    DialogResult hr2 = todclrk2.ShowDialog();
+                                    HintRecovery hintrecovery = new HintRecovery("Use Hints to try and recover your password", traces, debugflag);
+                                    DialogResult hr2 = hintrecovery.ShowDialog();
                                     if (hr2 == DialogResult.OK)
                                     {
                                         if (traces) et.Trace(indent, "password hints were used to allow recovery",

@@ -446,21 +446,21 @@ namespace IXVETRA
                 AuditFile.MakeAuditEntry("lockedToolStripMenuItem_Click", "PIN provided successfully", "opening vault", traces);
 
                 // filelist = files contained in vault
-                ShowVault sw = new ShowVault(productkey, vaultcontents, this.traces, this.debugflag, this.TripleDES, emailSettings, SSLValue, DeviceID);
-                DialogResult result = sw.ShowDialog();
+                ShowVault sv = new ShowVault(productkey, vaultcontents, this.traces, this.debugflag, this.TripleDES, emailSettings, SSLValue, DeviceID);
+                DialogResult result = sv.ShowDialog();
 
                 // at this point we SHOULD have a valid file to open
-                string tempfile = sw.FiletoUnlock;   // use first file...
+                string tempfile = sv.FiletoUnlock;   // use first file...
                 if (tempfile != null)
                 {
                     // begin the open file sequence
                     if (File.Exists(tempfile))
                     {
-                        PwdEntry hp = new PwdEntry("You must provide a password to unlock this file", traces);
-                        DialogResult hpr = hp.ShowDialog();
-                        if (hpr == DialogResult.OK)
+                        PwdEntry pe = new PwdEntry("You must provide a password to unlock this file", traces);
+                        DialogResult pedr = pe.ShowDialog();
+                        if (pedr == DialogResult.OK)
                         {
-                            if (hp.Password != IXVETRAPassword.ToString())
+                            if (pe.Password != IXVETRAPassword.ToString())
                             {
                                 MessageBox.Show("Invalid or incorrect password was provided.  We will try hint recovery next.", "Security Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 HintRecovery hr = new HintRecovery("Use Hints to try and recover your password", traces, debugflag);
@@ -547,34 +547,34 @@ namespace IXVETRA
         // called by LockAFile
         // defaultworkdir   // <app data path>\My Vault\~work
         // myidr = 0 then ask again for location...
-        private int GetVaultFolder(string pathingguy)
+        private int GetVaultFolder(string filename)
         {
             if (traces)
-                et.Trace("GetVaultFolder - entry parm:", pathingguy);
+                et.Trace("GetVaultFolder - entry parm:", filename);
 
-            int withfilename = 0, trimfororiginal = 0;
+            int lastdot = 0, searchstart = 0;
             string ckboxvals = ckbxstatus.ToString();   // ststus of ckbxes
 
-            string testforty;
+            string wholefilename;
 
-            if (pathingguy != null)
-                testforty = pathingguy;
+            if (filename != null)
+                wholefilename = filename;
             else
                 return 0;
 
             if (debugflag)
-                MessageBox.Show(testforty, "is the name of the document to check in GetVaultFolder.");
+                MessageBox.Show(wholefilename, "is the name of the document to check in GetVaultFolder.");
 
-            if (testforty.Contains("."))
+            if (wholefilename.Contains("."))
             {
-                while (testforty.IndexOf(".", trimfororiginal) != -1)
+                while (wholefilename.IndexOf(".", searchstart) != -1)
                 {
                     // pickup a dot if one is there - legacy filenames may have no extension, throw out
-                    withfilename = testforty.IndexOf(".", trimfororiginal);         // start at 0
-                    trimfororiginal = withfilename + 1;     // set the starting position to one after the dot
+                    lastdot = wholefilename.IndexOf(".", searchstart);         // start at 0
+                    searchstart = lastdot + 1;     // set the starting position to one after the dot
                 }
-                string trimfilename = testforty.Substring(withfilename, testforty.Length - withfilename);  // ".txt" 
-                string smallportion = trimfilename.ToUpper();   // make sure we do a fair compare!!!
+                string trimfilename = wholefilename.Substring(lastdot, wholefilename.Length - lastdot);  // ".txt" 
+                string extension = trimfilename.ToUpper();   // make sure we do a fair compare!!!
                 if (TripleDES)
                 {
                     defaultvaultdir = Path.Combine(root, "My Vault", "TripleDESVault");
@@ -590,7 +590,7 @@ namespace IXVETRA
 
                 // see if the user wants a custom vault named for the file extenstion...
                 string customdir;
-                if ((smallportion == ".DB") && (ckboxvals.Substring(5, 1) == "1"))
+                if ((extension == ".DB") && (ckboxvals.Substring(5, 1) == "1"))
                 {
                     customdir = Path.Combine(defaultvaultdir.ToString(), "DATABASE");
 
@@ -603,7 +603,7 @@ namespace IXVETRA
                     }
                 }
                 else
-                    if ((smallportion == ".PL") && (ckboxvals.Substring(8, 1) == "1"))
+                    if ((extension == ".PL") && (ckboxvals.Substring(8, 1) == "1"))
                     {
                         customdir = Path.Combine(defaultvaultdir.ToString(), "WEBFILES");
 
@@ -616,14 +616,14 @@ namespace IXVETRA
                         }
                     }
                     else
-                        if ((smallportion == ".O") || (smallportion == ".A") || (smallportion == ".1") ||
-                            ((smallportion == ".C") && (ckboxvals.Substring(9, 1) == "1")) || ((smallportion == ".D") && (ckboxvals.Substring(9, 1) == "1")) ||
-                            ((smallportion == ".E") && (ckboxvals.Substring(9, 1) == "1")) || ((smallportion == ".F") && (ckboxvals.Substring(9, 1) == "1")) ||
-                            ((smallportion == ".H") && (ckboxvals.Substring(9, 1) == "1")) || ((smallportion == ".L") && (ckboxvals.Substring(9, 1) == "1")) ||
-                            ((smallportion == ".M") && (ckboxvals.Substring(9, 1) == "1")) || ((smallportion == ".S") && (ckboxvals.Substring(9, 1) == "1")) ||
-                            ((smallportion == ".Y") && (ckboxvals.Substring(9, 1) == "1")) || ((smallportion == ".JS") && (ckboxvals.Substring(9, 1) == "1")) ||
-                            ((smallportion == ".PP") && (ckboxvals.Substring(9, 1) == "1")) || ((smallportion == ".ASP") && (ckboxvals.Substring(9, 1) == "1")) ||
-                            ((smallportion == ".CS") && (ckboxvals.Substring(9, 1) == "1")))
+                        if ((extension == ".O") || (extension == ".A") || (extension == ".1") ||
+                            ((extension == ".C") && (ckboxvals.Substring(9, 1) == "1")) || ((extension == ".D") && (ckboxvals.Substring(9, 1) == "1")) ||
+                            ((extension == ".E") && (ckboxvals.Substring(9, 1) == "1")) || ((extension == ".F") && (ckboxvals.Substring(9, 1) == "1")) ||
+                            ((extension == ".H") && (ckboxvals.Substring(9, 1) == "1")) || ((extension == ".L") && (ckboxvals.Substring(9, 1) == "1")) ||
+                            ((extension == ".M") && (ckboxvals.Substring(9, 1) == "1")) || ((extension == ".S") && (ckboxvals.Substring(9, 1) == "1")) ||
+                            ((extension == ".Y") && (ckboxvals.Substring(9, 1) == "1")) || ((extension == ".JS") && (ckboxvals.Substring(9, 1) == "1")) ||
+                            ((extension == ".PP") && (ckboxvals.Substring(9, 1) == "1")) || ((extension == ".ASP") && (ckboxvals.Substring(9, 1) == "1")) ||
+                            ((extension == ".CS") && (ckboxvals.Substring(9, 1) == "1")))
                         {
                             customdir = Path.Combine(defaultvaultdir.ToString(), "SOURCE_SCRIPT");
 
@@ -642,7 +642,7 @@ namespace IXVETRA
                             string userchecklist = UserCustomString.ToString();
                             string destination = null;
                             // try the user custom first...
-                            if (userchecklist.Contains(smallportion))
+                            if (userchecklist.Contains(extension))
                             {
                                 destination = Path.Combine(defaultvaultdir.ToString(), "USERCUSTOM");
                                 if (Directory.Exists(destination))
@@ -654,7 +654,7 @@ namespace IXVETRA
                                 }
                             }
                             else
-                                if (worddocfilestring.Contains(smallportion))
+                                if (worddocfilestring.Contains(extension))
                                 {
                                     filetypeID = 1;   // decode return value
                                     destination = Path.Combine(defaultvaultdir.ToString(), "WORDDOCS");
@@ -662,7 +662,7 @@ namespace IXVETRA
                                         return filetypeID;   // simply return the vault id, 1
                                 }
                                 else
-                                    if ((spreadsheetstring.Contains(smallportion)) && (smallportion != ".CS"))
+                                    if ((spreadsheetstring.Contains(extension)) && (extension != ".CS"))
                                     {
                                         filetypeID = 2;
                                         destination = Path.Combine(defaultvaultdir.ToString(), "SPREADSHEET");
@@ -670,7 +670,7 @@ namespace IXVETRA
                                             return filetypeID;   // simply return the vault id, 2
                                     }
                                     else
-                                        if (presentationstring.Contains(smallportion))
+                                        if (presentationstring.Contains(extension))
                                         {
                                             filetypeID = 3;
                                             destination = Path.Combine(defaultvaultdir.ToString(), "PRESENTATION");
@@ -678,7 +678,7 @@ namespace IXVETRA
                                                 return filetypeID;   // simply return the vault id, 3
                                         }
                                         else
-                                            if (textfilestring.Contains(smallportion))
+                                            if (textfilestring.Contains(extension))
                                             {
                                                 filetypeID = 4;
                                                 destination = Path.Combine(defaultvaultdir.ToString(), "TEXTFILES");
@@ -686,7 +686,7 @@ namespace IXVETRA
                                                     return filetypeID;   // simply return the vault id, 4
                                             }
                                             else
-                                                if (mediafilestring.Contains(smallportion))
+                                                if (mediafilestring.Contains(extension))
                                                 {
                                                     filetypeID = 5;
                                                     destination = Path.Combine(defaultvaultdir.ToString(), "MEDIA");
@@ -694,7 +694,7 @@ namespace IXVETRA
                                                         return filetypeID;   // simply return the vault id, 5
                                                 }
                                                 else
-                                                    if (databasefilestring.Contains(smallportion))
+                                                    if (databasefilestring.Contains(extension))
                                                     {
                                                         filetypeID = 6;
                                                         destination = Path.Combine(defaultvaultdir.ToString(), "DATABASE");
@@ -702,7 +702,7 @@ namespace IXVETRA
                                                             return filetypeID;   // simply return the vault id, 6
                                                     }
                                                     else
-                                                        if (webpagefilestring.Contains(smallportion))
+                                                        if (webpagefilestring.Contains(extension))
                                                         {
                                                             filetypeID = 7;
                                                             destination = Path.Combine(defaultvaultdir.ToString(), "WEBFILES");
@@ -710,7 +710,7 @@ namespace IXVETRA
                                                                 return filetypeID;   // simply return the vault id, 7
                                                         }
                                                         else
-                                                            if (cadfilestring.Contains(smallportion))
+                                                            if (cadfilestring.Contains(extension))
                                                             {
                                                                 filetypeID = 8;
                                                                 destination = Path.Combine(defaultvaultdir.ToString(), "CADDOCS");
@@ -718,7 +718,7 @@ namespace IXVETRA
                                                                     return filetypeID;   // simply return the vault id, 8
                                                             }
                                                             else
-                                                                if (archivefilestring.Contains(smallportion))
+                                                                if (archivefilestring.Contains(extension))
                                                                 {
                                                                     filetypeID = 9;
                                                                     destination = Path.Combine(defaultvaultdir.ToString(), "ARCHIVE");
@@ -726,7 +726,7 @@ namespace IXVETRA
                                                                         return filetypeID;   // simply return the vault id, 9
                                                                 }
                                                                 else
-                                                                    if (sourceandscriptstring.Contains(smallportion))
+                                                                    if (sourceandscriptstring.Contains(extension))
                                                                     {
                                                                         filetypeID = 10;
                                                                         destination = Path.Combine(defaultvaultdir.ToString(), "SOURCE_SCRIPT");
