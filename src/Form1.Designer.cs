@@ -161,12 +161,11 @@ namespace IXVETRA
 
             if (keyring.UserInput != null)
             {
-                string paramList = keyring.UserInput;
 
                 string[] contactparts;
                 char[] delims = { '|' };
 
-                contactparts = paramList.Split(delims);
+                contactparts = keyring.UserInput.Split(delims);
                 string user = contactparts[2];
                 MessageBox.Show(user, "Selected email address:");
             }
@@ -405,8 +404,6 @@ namespace IXVETRA
             {
                 if (traces)
                     et.Trace("IsNetworkConnected Exception error", miscex.Message.ToString());
-                System.Net.WebResponse webresponse = null;
-                System.Net.WebRequest webrequest = null;
                 retval = false;
             }
             return retval;

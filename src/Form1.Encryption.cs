@@ -18,21 +18,20 @@ namespace IXVETRA
 			
 			string cbstatus = ckbxstatus.ToString();
 			
-			string wholeFilename = filename;  
 
-			if(debugflag)MessageBox.Show(wholeFilename, "is the name of the document to check in GetVaultFolder.", 
+			if(debugflag)MessageBox.Show(filename, "is the name of the document to check in GetVaultFolder.", 
 											MessageBoxButtons.OK, MessageBoxIcon.Information );
 
-			if(wholeFilename.Contains("."))
+			if(filename.Contains("."))
 			{
 
-				while(wholeFilename.IndexOf(".", searchstart) !=-1)
+				while(filename.IndexOf(".", searchstart) !=-1)
 				{
-					lastdot = wholeFilename.IndexOf(".", searchstart);
+					lastdot = filename.IndexOf(".", searchstart);
 					searchstart = lastdot +1;
 				}
 
-				string estring = wholeFilename.Substring(lastdot, (wholeFilename.Length - lastdot));
+				string estring = filename.Substring(lastdot, (filename.Length - lastdot));
 				string eUstring = estring.ToUpper();
 
 				if (eUstring == ".DB" && cbstatus.Substring(5,1) == "1"){return 6;}
@@ -272,12 +271,11 @@ namespace IXVETRA
 				byte[] key = UE.GetBytes(password);
 
 				//Create the file streams to handle the input and output files
-				string fencrypt = encryptedfilename;
 
 				if(TripleDES)Directory.SetCurrentDirectory(defaultTripleDESworkdir);
 				else Directory.SetCurrentDirectory(defaultworkdir);
 
-				fsOut = new FileStream (fencrypt, FileMode.Create);
+				fsOut = new FileStream (encryptedfilename, FileMode.Create);
 
 				if(!TripleDES)//do the AES algorithm
 				{

@@ -126,7 +126,7 @@ namespace IXVETRA
 					if (traces) et.Trace(indent, "DoAtRisk",
 									"Calling AtRisk display form...");
 					AtRisk atriskform = new AtRisk();
-					DialogResult atriskformresult = atriskform.ShowDialog();
+					atriskform.ShowDialog();
 				}
 				catch (System.InvalidOperationException ioe)
 				{
@@ -397,7 +397,7 @@ namespace IXVETRA
 			try
 			{
 				ChangeNotice changenoticeform = new ChangeNotice(file);
-				DialogResult changenoticeformresult = changenoticeform.ShowDialog();
+				changenoticeform.ShowDialog();
 			}
 			catch (System.InvalidOperationException ioe)
 			{
@@ -638,8 +638,7 @@ namespace IXVETRA
 
 			if (customstringvalue != null)
 			{
-				string s = Decode((string)customstringvalue);
-				customstringvalue = s;
+				customstringvalue = Decode(customstringvalue);
 				if (traces) et.Trace(indent, customstringvalue,
 								"registry stored values for CustomStrings ");
 				this.UserCustomString.Remove(0, this.UserCustomString.Length);
@@ -828,8 +827,8 @@ namespace IXVETRA
 					et.Trace(indent, lastxyvalue, "Last X,Y setting from registry");
 
 				string[] lastxy = lastxyvalue.Split(',');
-				this.Top = (Int16)Convert.ToInt16(lastxy[0]);
-				this.Left = (Int16)Convert.ToInt16(lastxy[1]);
+				this.Top = Convert.ToInt16(lastxy[0]);
+				this.Left = Convert.ToInt16(lastxy[1]);
 			}
 
 

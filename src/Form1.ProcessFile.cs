@@ -58,11 +58,9 @@ namespace IXVETRA
             GSNAP gsnap = new GSNAP();
             string[] subs = new string[2];
             string gsnapvalues = gsnap.GetShortNameAndPath(path,traces);
-            string intext = gsnapvalues;
 
-            subs = intext.Split('|');
+            subs = gsnapvalues.Split('|');
 
-            string filepath = subs[0];
             string folder = subs[0];
             string issuedchallengepath = Path.Combine(defaultTripleDESworkdir, subs[1]);
             if (System.IO.File.Exists(issuedchallengepath))

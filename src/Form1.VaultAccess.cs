@@ -30,10 +30,8 @@ namespace IXVETRA
                 if (e.Data.GetDataPresent(DataFormats.FileDrop))
                 {
                     string[] paths = (string[])e.Data.GetData(DataFormats.FileDrop);
-                    foreach (string filePath in paths)
+                    foreach (string currentfilepath in paths)
                     {
-                        FileInfo fi = new FileInfo(filePath);
-                        string currentfilepath = filePath;
                         if (traces) et.Trace("ProcessFile entry with:", currentfilepath);
 
                         // Get the GS8.3 file name and path to value properly as GSNAP does
@@ -276,7 +274,6 @@ namespace IXVETRA
             }
 
             //deal with password changes
-            string currpwdstr = IXVETRAPassword.ToString();
             // the stringbuilder object is accessed to allow fro later iterations of password changing to function correctly
             bool password_changed = cfg.PasswordChanged;
             if (password_changed)
@@ -290,7 +287,7 @@ namespace IXVETRA
                     // update the application
                     IXVETRAPassword.Remove(0, IXVETRAPassword.Length);
                     IXVETRAPassword.Append(newpassword);
-                    currpwdstr = password = IXVETRAPassword.ToString();
+                    password = IXVETRAPassword.ToString();
                     newpassword = "";
                     // encrypt and use it in the registry
                     RegistryKey HSDVkey = Registry.CurrentUser;
@@ -471,7 +468,6 @@ namespace IXVETRA
 
             }
             ourlist.TrimToSize();
-            int howmanyalreadychecked = MainWatchList.CheckedItems.Count;
             NotInScan = true;
             ourlist.Sort();
             return ourlist;

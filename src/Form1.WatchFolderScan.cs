@@ -447,7 +447,7 @@ namespace IXVETRA
 
                 // filelist = files contained in vault
                 ShowVault sv = new ShowVault(productkey, vaultcontents, this.traces, this.debugflag, this.TripleDES, emailSettings, SSLValue, DeviceID);
-                DialogResult result = sv.ShowDialog();
+                sv.ShowDialog();
 
                 // at this point we SHOULD have a valid file to open
                 string tempfile = sv.FiletoUnlock;   // use first file...
