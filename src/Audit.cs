@@ -170,12 +170,12 @@ namespace IXVETRA
                     if (loaded.DocumentElement != null && loaded.DocumentElement.Name == RootElement)
                         return loaded;
                     if (traces)
-                        et.Trace(indent, "Audit", "audit.xml has no " + RootElement + " root element", 2);
+                        et.Trace(indent, "Audit", "audit.xml has no " + RootElement + " root element", ExternalTrace.WARNING);
                 }
                 catch (Exception x)
                 {
                     if (traces)
-                        et.Trace(indent, "Audit, " + x.GetType().Name + " reading audit.xml", x.Message, 3);
+                        et.Trace(indent, "Audit, " + x.GetType().Name + " reading audit.xml", x.Message, ExternalTrace.ERROR);
                 }
 
                 // keep the unreadable log aside rather than overwrite it
@@ -184,12 +184,12 @@ namespace IXVETRA
                     string badpath = Path.Combine(datadir, "audit." + DateTime.Now.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + ".bad.xml");
                     File.Move(auditlogpath, badpath);
                     if (traces)
-                        et.Trace(indent, "Audit, unreadable log moved to", badpath, 2);
+                        et.Trace(indent, "Audit, unreadable log moved to", badpath, ExternalTrace.WARNING);
                 }
                 catch (Exception x)
                 {
                     if (traces)
-                        et.Trace(indent, "Audit, " + x.GetType().Name + " moving unreadable audit.xml aside", x.Message, 3);
+                        et.Trace(indent, "Audit, " + x.GetType().Name + " moving unreadable audit.xml aside", x.Message, ExternalTrace.ERROR);
                 }
             }
 
@@ -239,7 +239,7 @@ namespace IXVETRA
             catch (Exception x)
             {
                 if (traces)
-                    et.Trace(indent, "Audit, " + x.GetType().Name + " saving audit.xml", x.Message, 3);
+                    et.Trace(indent, "Audit, " + x.GetType().Name + " saving audit.xml", x.Message, ExternalTrace.ERROR);
                 if (!saveErrorShown)
                 {
                     saveErrorShown = true;

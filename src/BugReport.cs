@@ -114,7 +114,7 @@ namespace IXVETRA
 
             if (string.IsNullOrEmpty(this.email) || string.IsNullOrEmpty(this.smtpServer) || string.IsNullOrEmpty(this.smtpPort))
             {
-                if (traces) et.Trace(indent, "BugReport", "e-mail settings missing", 2);
+                if (traces) et.Trace(indent, "BugReport", "e-mail settings missing", ExternalTrace.WARNING);
                 MessageBox.Show("Your e-mail settings (address, SMTP server and port) are needed to send a report.  Please complete them in Program Settings and retry.",
                                 "A configuration problem was found", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
@@ -141,7 +141,7 @@ namespace IXVETRA
             }
             catch (Exception x)
             {
-                if (traces) et.Trace(indent, "BugReport, " + x.GetType().Name + " sending the report", x.Message, 3);
+                if (traces) et.Trace(indent, "BugReport, " + x.GetType().Name + " sending the report", x.Message, ExternalTrace.ERROR);
                 MessageBox.Show(SendMsg.MailErrorText(x), "The report could not be sent",
                                 MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;

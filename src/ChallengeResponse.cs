@@ -7,7 +7,7 @@ using System.Windows.Forms;
 namespace IXVETRA
 {
     /// <summary>
-    /// Answers a request to accept a secure file (step 2 of the exchange).  challenge holds the six
+    /// Answers a request to accept a secure file.  challenge holds the six
     /// fields of the received .cry0 line (name, e-mail, DeviceID, random text, data, stamp); mySettings
     /// holds this user's e-mail settings (address, cc, server, port, password, SSL) followed by the
     /// challenger's stamp.  Accept writes the line "my e-mail|my cc (my e-mail when none)|my DeviceID|
@@ -101,7 +101,7 @@ namespace IXVETRA
             if (this.mySettings == null || this.mySettings.Length < 5 || this.mySettings[0].Trim() == ""
                 || this.mySettings[2].Trim() == "" || this.mySettings[3].Trim() == "")
             {
-                if (traces) et.Trace(indent, "ChallengeResponse", "e-mail settings incomplete, no answer sent", 3);
+                if (traces) et.Trace(indent, "ChallengeResponse", "e-mail settings incomplete, no answer sent", ExternalTrace.ERROR);
                 MessageBox.Show("Your e-mail settings (address, SMTP server and port) are needed to answer.  Please complete them in Program Settings.",
                                 "A configuration problem was found", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 this.DialogResult = DialogResult.Abort;
@@ -109,7 +109,7 @@ namespace IXVETRA
             }
             if (string.IsNullOrEmpty(this.deviceID) || string.IsNullOrEmpty(this.timestamp) || this.timestamp.Length < 8)
             {
-                if (traces) et.Trace(indent, "ChallengeResponse", "device ID or time stamp missing, no answer sent", 3);
+                if (traces) et.Trace(indent, "ChallengeResponse", "device ID or time stamp missing, no answer sent", ExternalTrace.ERROR);
                 MessageBox.Show("The device setting or the request's time stamp is missing; the request cannot be answered.",
                                 "A configuration problem was found", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 this.DialogResult = DialogResult.Abort;
@@ -143,7 +143,7 @@ namespace IXVETRA
             }
             catch (Exception x)
             {
-                if (traces) et.Trace(indent, "ChallengeResponse, " + x.GetType().Name + " writing the answer", x.Message, 3);
+                if (traces) et.Trace(indent, "ChallengeResponse, " + x.GetType().Name + " writing the answer", x.Message, ExternalTrace.ERROR);
                 MessageBox.Show(x.Message, "The answer could not be prepared", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 CleanUp(clearPath, cryPath);
                 this.DialogResult = DialogResult.Abort;
@@ -162,7 +162,7 @@ namespace IXVETRA
             }
             catch (Exception x)
             {
-                if (traces) et.Trace(indent, "ChallengeResponse, " + x.GetType().Name + " mailing the answer", x.Message, 3);
+                if (traces) et.Trace(indent, "ChallengeResponse, " + x.GetType().Name + " mailing the answer", x.Message, ExternalTrace.ERROR);
                 MessageBox.Show(SendMsg.MailErrorText(x), "The answer could not be sent",
                                 MessageBoxButtons.OK, MessageBoxIcon.Error);
                 CleanUp(clearPath, cryPath);
@@ -192,7 +192,7 @@ namespace IXVETRA
             }
             catch (Exception x)
             {
-                if (traces) et.Trace(indent, "ChallengeResponse, could not delete " + cryPath, x.Message, 2);
+                if (traces) et.Trace(indent, "ChallengeResponse, could not delete " + cryPath, x.Message, ExternalTrace.WARNING);
             }
         }
     }

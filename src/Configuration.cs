@@ -475,7 +475,7 @@ namespace IXVETRA
             }
             catch (Exception ex)
             {
-                if (traces) et.Trace(indent, "Configuration: edition could not be read", ex.Message, 2);
+                if (traces) et.Trace(indent, "Configuration: edition could not be read", ex.Message, ExternalTrace.WARNING);
             }
 
             switch (edition)
@@ -621,7 +621,7 @@ namespace IXVETRA
             }
             catch (Exception ex)
             {
-                if (traces) et.Trace(indent, "Configuration: watch folder could not be created", ex.Message, 3);
+                if (traces) et.Trace(indent, "Configuration: watch folder could not be created", ex.Message, ExternalTrace.ERROR);
                 Refuse("The watch folder could not be created: " + ex.Message, this.generalTab, this.watchFolderTextBox);
                 return;
             }
@@ -685,7 +685,7 @@ namespace IXVETRA
             }
             catch (Exception ex)
             {
-                if (traces) et.Trace(indent, "Configuration: settings could not be saved", ex.Message, 3);
+                if (traces) et.Trace(indent, "Configuration: settings could not be saved", ex.Message, ExternalTrace.ERROR);
                 MessageBox.Show("The settings could not be saved: " + ex.Message, "Settings not saved",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -705,7 +705,7 @@ namespace IXVETRA
 
         private void Refuse(string message, TabPage page, Control control)
         {
-            if (traces) et.Trace(indent, "Configuration: settings refused", message, 2);
+            if (traces) et.Trace(indent, "Configuration: settings refused", message, ExternalTrace.WARNING);
             this.settingsTabs.SelectedTab = page;
             MessageBox.Show(message, "Settings not saved", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             control.Focus();
@@ -766,7 +766,7 @@ namespace IXVETRA
             }
             catch (Exception ex)
             {
-                if (traces) et.Trace(indent, "Configuration: a stored value could not be decoded", ex.Message, 2);
+                if (traces) et.Trace(indent, "Configuration: a stored value could not be decoded", ex.Message, ExternalTrace.WARNING);
                 return null;
             }
         }
@@ -781,7 +781,7 @@ namespace IXVETRA
             }
             catch (Exception ex)
             {
-                if (traces) et.Trace(indent, "Configuration: device ID lookup failed", ex.Message, 2);
+                if (traces) et.Trace(indent, "Configuration: device ID lookup failed", ex.Message, ExternalTrace.WARNING);
             }
             if (string.IsNullOrEmpty(id)) id = FallbackDeviceID;
             return id;

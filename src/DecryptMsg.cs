@@ -147,7 +147,7 @@ namespace IXVETRA
             string cipher;
             if (!ParseBlock(this.inputTextBox.Text, out from, out cipher))
             {
-                if (traces) et.Trace(indent, "DecryptMsg", "pasted text holds no secured message", 2);
+                if (traces) et.Trace(indent, "DecryptMsg", "pasted text holds no secured message", ExternalTrace.WARNING);
                 MessageBox.Show("The pasted text is not a secured IXVETRA message.  Please paste the whole message, including the lines\n"
                                 + SendMsg.BeginMarker + "\nand\n" + SendMsg.EndMarker,
                                 "Not a secured message", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -164,18 +164,18 @@ namespace IXVETRA
             }
             catch (CryptographicException x)
             {
-                if (traces) et.Trace(indent, "DecryptMsg, CryptographicException", x.Message, 2);
+                if (traces) et.Trace(indent, "DecryptMsg, CryptographicException", x.Message, ExternalTrace.WARNING);
                 plain = null;
             }
             catch (FormatException x)
             {
-                if (traces) et.Trace(indent, "DecryptMsg, FormatException", x.Message, 2);
+                if (traces) et.Trace(indent, "DecryptMsg, FormatException", x.Message, ExternalTrace.WARNING);
                 plain = null;
             }
 
             if (plain == null || !plain.StartsWith(SendMsg.TextMarker, StringComparison.Ordinal))
             {
-                if (traces) et.Trace(indent, "DecryptMsg", "message does not decrypt with the user's address", 2);
+                if (traces) et.Trace(indent, "DecryptMsg", "message does not decrypt with the user's address", ExternalTrace.WARNING);
                 MessageBox.Show("This message could not be decrypted with your e-mail address (" + this.email.Trim()
                                 + ").\nIt was not sent to you, or it was damaged on the way.",
                                 "Message not decrypted", MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -12,10 +12,10 @@ namespace IXVETRA
     /// </summary>
     public class ExternalTrace
     {
-        private const int NORMAL = 0;
-        private const int INFO = 1;
-        private const int WARNING = 2;
-        private const int ERROR = 3;
+        public const int NORMAL = 0;
+        public const int INFO = 1;
+        public const int WARNING = 2;
+        public const int ERROR = 3;
 
         private static readonly string[] levelNames = { "NORMAL", "INFO", "WARNING", "ERROR" };
         private static readonly object traceLock = new object();

@@ -27,7 +27,7 @@ namespace IXVETRA
             if (path == null)
             {
                 if (traces)
-                    et.Trace(indent, "GSNAP.GetShortNameAndPath", "null path given, returning empty folder and name", 2);
+                    et.Trace(indent, "GSNAP.GetShortNameAndPath", "null path given, returning empty folder and name", ExternalTrace.WARNING);
                 return "|";
             }
 

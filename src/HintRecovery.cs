@@ -182,7 +182,7 @@ namespace IXVETRA
             }
             else
             {
-                if (traces) et.Trace(indent, "HintRecovery", "hint answers did not match", 2);
+                if (traces) et.Trace(indent, "HintRecovery", "hint answers did not match", ExternalTrace.WARNING);
                 MessageBox.Show("The answers do not match the stored hints.", "Hint Recovery",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 this.DialogResult = DialogResult.Cancel;

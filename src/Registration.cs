@@ -89,7 +89,7 @@ namespace IXVETRA
         {
             // there is no key validation in this program: every key is refused
             string typed = this.RegCode;
-            if (traces) et.Trace(indent, "Registration: product key could not be validated", typed, 2);
+            if (traces) et.Trace(indent, "Registration: product key could not be validated", typed, ExternalTrace.WARNING);
             if (typed.Length == 0)
                 MessageBox.Show("No product key was entered, so it could not be validated.",
                     "Product key not accepted", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -194,7 +194,7 @@ namespace IXVETRA
                     missing = "a recipient (To)";
                 else
                     missing = "the message text";
-                if (traces) et.Trace(indent, "SendMsg, field missing:", missing, 2);
+                if (traces) et.Trace(indent, "SendMsg, field missing:", missing, ExternalTrace.WARNING);
                 MessageBox.Show("Please provide " + missing + ".", "Information missing",
                                 MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 this.DialogResult = DialogResult.Retry;
@@ -238,7 +238,7 @@ namespace IXVETRA
             }
             catch (Exception x)
             {
-                if (traces) et.Trace(indent, "SendMsg, " + x.GetType().Name + " sending the message", x.Message, 3);
+                if (traces) et.Trace(indent, "SendMsg, " + x.GetType().Name + " sending the message", x.Message, ExternalTrace.ERROR);
                 MessageBox.Show(MailErrorText(x), "The message could not be sent",
                                 MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;

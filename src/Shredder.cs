@@ -29,7 +29,7 @@ namespace IXVETRA
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {
                 if (traces)
-                    et.Trace(indent, "Shredder.ShredFile, file does not exist:", path, 2);
+                    et.Trace(indent, "Shredder.ShredFile, file does not exist:", path, ExternalTrace.WARNING);
                 return false;
             }
 
@@ -63,7 +63,7 @@ namespace IXVETRA
             catch (Exception x)
             {
                 if (traces)
-                    et.Trace(indent, "Shredder.ShredFile, " + x.GetType().Name + " shredding " + path, x.Message, 3);
+                    et.Trace(indent, "Shredder.ShredFile, " + x.GetType().Name + " shredding " + path, x.Message, ExternalTrace.ERROR);
                 return false;
             }
 

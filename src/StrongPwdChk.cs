@@ -58,7 +58,7 @@ namespace IXVETRA
             }
 
             if (traces)
-                et.Trace(true, "StrongPwdChk.StrongCheck password is weak:", reason, 1);
+                et.Trace(true, "StrongPwdChk.StrongCheck password is weak:", reason, ExternalTrace.INFO);
             if (debugflag)
                 MessageBox.Show(reason, "Weak password", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return false;
