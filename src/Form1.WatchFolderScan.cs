@@ -219,9 +219,9 @@ namespace IXVETRA
                 {
                     if (traces)
                         et.Trace(indent, "ScanForVulnerableFiles is now processing WF subfolder", subfolder);
-                    GSNAP gsp = new GSNAP();
+                    GSNAP gsnap = new GSNAP();
 
-                    string myresult = gsp.GetShortNameAndPath(subfolder, traces);
+                    string myresult = gsnap.GetShortNameAndPath(subfolder, traces);
                     if (traces)
                         et.Trace(indent, myresult, "was returned from GSNAP");
 
