@@ -52,7 +52,7 @@ namespace IXVETRA
                     }
                     else
                     {
-                        value = value + "cry;cry2;cry3;";
+                        value = value.TrimEnd(';') + ";cry;cry2;cry3;";
                         OutlookRegKey = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Office\\12.0\\Outlook\\Security\\");
                         OutlookRegKey.SetValue("Level1Remove", value);
                         retval = true;
@@ -92,7 +92,7 @@ namespace IXVETRA
                         }
                         else
                         {
-                            value = value + "cry;cry2;cry3;";
+                            value = value.TrimEnd(';') + ";cry;cry2;cry3;";
                             OutlookRegKey = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Office\\11.0\\Outlook\\Security\\");
                             OutlookRegKey.SetValue("Level1Remove", value);
                             retval = true;
@@ -132,7 +132,7 @@ namespace IXVETRA
                             }
                             else
                             {
-                                value = value + "cry;cry0;cry2;cry3;";
+                                value = value.TrimEnd(';') + ";cry;cry0;cry2;cry3;";
                                 OutlookRegKey = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Office\\10.0\\Outlook\\Security\\");
                                 OutlookRegKey.SetValue("Level1Remove", value);
                                 retval = true;
@@ -213,7 +213,7 @@ namespace IXVETRA
         }
         #endregion
         #region IXVETRA change password module
-        private void ChangePassword(string newpwd)
+        private bool ChangePassword(string newpwd)
         {
             // essentially do the unlock and re-lock of all files with the new password
             // first record the current state
@@ -244,57 +244,50 @@ namespace IXVETRA
             {
                 if (traces)
                     et.Trace("Changing password", "ArgumentNullException encountered creating TripleDES  dir");
-                if (debugflag)
-                    System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Argument Null Exception creating TripleDES  dir");
-                return;
+                System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Argument Null Exception creating TripleDES  dir");
+                return false;
             }
             catch (System.UnauthorizedAccessException e)
             {
                 if (traces)
                     et.Trace("Changing password", "UnauthorizedAccessException encountered creating TripleDES  dir");
-                if (debugflag)
-                    System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Unauthorized Access Exception creating TripleDES  dir");
-                return;
+                System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Unauthorized Access Exception creating TripleDES  dir");
+                return false;
             }
             catch (System.NotSupportedException e)
             {
                 if (traces)
                     et.Trace("Changing password", "NotSupportedException encountered creating TripleDES  dir");
-                if (debugflag)
-                    System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Not Supported Exception creating TripleDES  dir");
-                return;
+                System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Not Supported Exception creating TripleDES  dir");
+                return false;
             }
             catch (System.IO.PathTooLongException e)
             {
                 if (traces)
                     et.Trace("Changing password", "PathTooLongException encountered creating TripleDES  dir");
-                if (debugflag)
-                    System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Path too long Exception creating TripleDES  dir");
-                return;
+                System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Path too long Exception creating TripleDES  dir");
+                return false;
             }
             catch (System.IO.DirectoryNotFoundException e)
             {
                 if (traces)
                     et.Trace("Changing password", "DirectoryNotFoundException encountered creating TripleDES  dir");
-                if (debugflag)
-                    System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Directory Not Found Exception creating TripleDES  dir");
-                return;
+                System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Directory Not Found Exception creating TripleDES  dir");
+                return false;
             }
             catch (System.IO.IOException e)
             {
                 if (traces)
                     et.Trace("Changing password", "IOException encountered creating TripleDES  dir");
-                if (debugflag)
-                    System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() IO Exception creating TripleDES  dir");
-                return;
+                System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() IO Exception creating TripleDES  dir");
+                return false;
             }
             catch (System.Exception e)
             {
                 if (traces)
                     et.Trace("Changing password", "Exception encountered creating TripleDES  dir");
-                if (debugflag)
-                    System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Exception creating TripleDES  dir");
-                return;
+                System.Windows.Forms.MessageBox.Show(e.Message.ToString(), "Changing password() Exception creating TripleDES  dir");
+                return false;
             }
 
             string holdwork = defaultfolder.ToString();
@@ -372,6 +365,8 @@ namespace IXVETRA
             Microsoft.Win32.RegistryKey keyd = Microsoft.Win32.Registry.CurrentUser;
             Microsoft.Win32.RegistryKey key = keyd.CreateSubKey("Software\\IXVETRA3.0");
             key.SetValue("Password", Encode(IXVETRAPassword.ToString()));
+            key.Close();
+            return true;
         }
 
         #endregion

@@ -250,7 +250,7 @@ namespace IXVETRA
 		{
 			if(traces)et.Trace("EncryptFile: ", unencryptedfilename);
 			
-			FileStream fsOut = null;
+			FileStream fsOut = null, fsIn = null;
 			try
 			{
 				int chars;
@@ -287,7 +287,7 @@ namespace IXVETRA
 					if(traces)et.Trace(indent, "EncryptFile using Rinjandael algorithm, keysize of ", RMCrypto.KeySize.ToString());
 
 					if(traces)et.Trace(indent, "EncryptFile", "Reading unencrypted data");
-					FileStream fsIn =  new FileStream(unencryptedfilename, FileMode.Open, FileAccess.Read);
+					fsIn =  new FileStream(unencryptedfilename, FileMode.Open, FileAccess.Read);
 
 					while ((chars = fsIn.ReadByte()) != -1)
 					{
@@ -317,7 +317,7 @@ namespace IXVETRA
 					if(traces)et.Trace(indent, "EncryptFile using TripleDES algorithm, keysize of ",tripleDes.KeySize.ToString());
 
 					if(traces)et.Trace(indent, "EncryptFile", "Reading unencrypted data");
-					FileStream fsIn =  new FileStream(unencryptedfilename, FileMode.Open, FileAccess.Read);
+					fsIn =  new FileStream(unencryptedfilename, FileMode.Open, FileAccess.Read);
 
 					while ((chars = fsIn.ReadByte()) != -1)
 					{
@@ -340,6 +340,7 @@ namespace IXVETRA
 			}
 			catch
 			{
+				if(fsIn != null)fsIn.Close();
 				if(fsOut != null){ fsOut.Close(); File.Delete(fsOut.Name); }	// no partial output for the caller to take as encrypted
 				MessageBox.Show("Encryption has failed!", "Error",
 				MessageBoxButtons.OK, MessageBoxIcon.Error );
@@ -446,14 +447,20 @@ namespace IXVETRA
 			catch (UnauthorizedAccessException uae)
 			{
 				if(traces)et.Trace(indent, "DecryptFile() caught an UnauthorizedAccessException ", uae.Message.ToString());
+				if(fsIn != null)fsIn.Close();
+				if(fsOut != null){ fsOut.Close(); File.Delete(fsOut.Name); }
 			}
 			catch (ArgumentException ae)
 			{
 				if(traces)et.Trace(indent, "DecryptFile() caught an ArgumentException ", ae.Message.ToString());
+				if(fsIn != null)fsIn.Close();
+				if(fsOut != null){ fsOut.Close(); File.Delete(fsOut.Name); }
 			}
 			catch (IOException ioe)
 			{
 				if(traces)et.Trace(indent, "DecryptFile() caught an IOException ", ioe.Message.ToString());
+				if(fsIn != null)fsIn.Close();
+				if(fsOut != null){ fsOut.Close(); File.Delete(fsOut.Name); }
 			}
 			catch (CryptographicException ce)
 			{

@@ -58,8 +58,9 @@ namespace IXVETRA
 			// handles single or multiple occurrences by default
 			foreach (string filelinefrom in unprotectedfiles)
 			{
-				if (filelinefrom != null)
-					unencryptedfilename = filelinefrom;
+				if (filelinefrom == null)
+					continue;
+				unencryptedfilename = filelinefrom;
 				if (!FavoritesList.SelectedItems.Contains(unencryptedfilename))
 				{
 					int retval1 = 0;
@@ -296,8 +297,9 @@ namespace IXVETRA
 				HasBeenNotified.Remove(e.OldFullPath.ToString());
 			}
 
-			// request for a scan that will check the policy for vulnerable files
-			ScanForVulnerableFiles();
+			// request for a scan that will check the policy for vulnerable files, unless suppressed
+			if (!this.suppressscan && NotInScan)
+				ScanForVulnerableFiles();
 			return;
 		}
 

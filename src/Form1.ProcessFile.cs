@@ -281,14 +281,20 @@ namespace IXVETRA
                     catch (UnauthorizedAccessException UAE)
                     {
                         if (traces) et.Trace(indent, "DecryptCredentials () caught an UnauthorizedAccessException ", UAE.Message.ToString());
+                        if (FS != null) FS.Close();
+                        if (FW != null) { FW.Close(); File.Delete(FW.Name); }
                     }
                     catch (ArgumentException ARE)
                     {
                         if (traces) et.Trace(indent, "DecryptCredentials () caught an ArgumentException ", ARE.Message.ToString());
+                        if (FS != null) FS.Close();
+                        if (FW != null) { FW.Close(); File.Delete(FW.Name); }
                     }
                     catch (IOException e)
                     {
                         if (traces) et.Trace(indent, "DecryptCredentials () caught an IOException ", e.Message.ToString());
+                        if (FS != null) FS.Close();
+                        if (FW != null) { FW.Close(); File.Delete(FW.Name); }
                     }
                     catch (CryptographicException CE)
                     {
@@ -345,7 +351,9 @@ namespace IXVETRA
                     bool sr1;
                     sr1 = s.ShredFile(unencryptedfilename,traces);
                     if (sr1)
+                    {
                         if (traces) et.Trace(indent, "Back from shredder OK for", unencryptedfilename);
+                    }
                     else
                             if (traces) et.Trace(indent, "Back from shredder NOT OK for", unencryptedfilename);
                     if (traces) et.Trace("Shredder called for", targetdest);
@@ -676,13 +684,16 @@ namespace IXVETRA
 								    if (debugflag) MessageBox.Show(e.Message, serr0, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
 							    }
+                                mymail.Dispose();
                                 System.IO.Directory.SetCurrentDirectory(defaultTripleDESworkdir);
                                 string cpath = Path.Combine(defaultTripleDESworkdir, timestamp.ToString());
                                 Shredder s = new Shredder();
                                 bool sr1;
                                 sr1 = s.ShredFile(cpath,traces);
                                 if (sr1)
+                                {
                                     if (traces) et.Trace(indent, "ProcessFile:", "Back from shredder OK while clearing recipient credentials after sending secured file");
+                                }
                                 else
                                         if (traces) et.Trace(indent, "ProcessFile:", "Back from shredder NOT OK while clearing recipient credentials after sending secured file");
                         }
@@ -691,7 +702,7 @@ namespace IXVETRA
                             AuditFile.MakeAuditEntry("USER CANCELLED SFT", "No file was selected to send" , "Dialog operation cancelled", traces);
                             return;
                         }
-                        if (traces) et.Trace("Secure File Transmit SUCCEEDED", "Starting cleanup next");
+                        if (traces) et.Trace(mailSent ? "Secure File Transmit SUCCEEDED" : "Secure File Transmit FAILED", "Starting cleanup next");
 
                     }
                     else MessageBox.Show("The system will respond to this challenge at a later time.", "Challenge not processed", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -758,11 +769,13 @@ namespace IXVETRA
                         bool sr3;
                         sr3 = s.ShredFile(cpath2,traces);
                         if (sr3)
+                        {
                             if (traces) et.Trace(indent, "Processing secured file .cry3", "Back from shredder OK after deleting secured file because of invalid authentication.");
+                        }
                         else
                                 if (traces) et.Trace(indent, "Processing secured file .cry3", "Back from shredder NOT OK after deleting secured file because of invalid authentication.");
 
-
+                        AtRiskTimer.Enabled = true;
                         return;
                     }
                 }
@@ -828,6 +841,10 @@ namespace IXVETRA
                             {
                                 if (traces) et.Trace(e.Message.ToString(), "\n\n\n");
                                 MessageBox.Show(e.Message.ToString(), "Could not process the file...", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                fwu.Close();
+                                fsu.Close();
+                                new Shredder().ShredFile(unencryptedfilename, traces);
+                                TripleDES = previousTripleDES;
 
                                 AtRiskTimer.Enabled = true;
 

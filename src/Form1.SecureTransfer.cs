@@ -34,6 +34,8 @@ namespace IXVETRA
                 string[] customExtensions = this.UserCustomString.ToString().Split(separators);
                 foreach (string customExtension in customExtensions)
                 {
+                    if (customExtension == extension)
+                        return true;
                     if (extension.Length == 2 && status.Substring(9, 1) == "1")
                     {
                         if (this.sourceandscriptstring.Contains(extension))

@@ -279,9 +279,8 @@ namespace IXVETRA
             if (password_changed)
             {
                 string newpassword = cfg.ChangedPassword;
-                if (!String.IsNullOrEmpty(newpassword))
+                if (!String.IsNullOrEmpty(newpassword) && ChangePassword(newpassword))
                 {
-                    ChangePassword(newpassword);
                     MessageBox.Show("The password has been changed to " + newpassword, "Password has been changed");
 
                     // update the application
@@ -293,6 +292,7 @@ namespace IXVETRA
                     RegistryKey HSDVkey = Registry.CurrentUser;
                     RegistryKey HSDVsubkey = HSDVkey.CreateSubKey(@"Software\IXVETRA3.0");
                     HSDVsubkey.SetValue("Password", Encode(IXVETRAPassword.ToString()));
+                    HSDVsubkey.Close();
                     if (traces)
                         et.Trace("Settings - registry values for changed password have been enconded and stored",
                                   "(value not logged)");
@@ -393,6 +393,7 @@ namespace IXVETRA
                     catch (Exception erm)
                     {
                         if (traces) et.Trace("ScanForLockedFiles EXCEPTION", erm.Message.ToString());
+                        MessageBox.Show(erm.Message.ToString(), "ScanForLockedFiles() Exception checking for ALLDirectories.", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
                 else
@@ -596,7 +597,10 @@ namespace IXVETRA
                                     catch (ObjectDisposedException erm)
                                     { if (traces) et.Trace(indent, "ShowVaultBtn_Click encoundered an ObjectDisposedException", erm.Message.ToString()); }
                                     catch (Win32Exception erm)
-                                    { if (traces) et.Trace(indent, "ShowVaultBtn_Click encoundered an Win32Exception", erm.Message.ToString()); }
+                                    {
+                                        if (traces) et.Trace(indent, "ShowVaultBtn_Click encoundered an Win32Exception", erm.Message.ToString());
+                                        MessageBox.Show(exec + "\n\n" + erm.Message.ToString(), "The unlocked file could not be opened", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                    }
                                     catch (ArgumentException erm)
                                     { if (traces) et.Trace(indent, "ShowVaultBtn_Click encoundered an ArgumentException", erm.Message.ToString()); }
                                     catch (InvalidOperationException erm)
@@ -626,7 +630,7 @@ namespace IXVETRA
 
             try
             {
-                string[] listofdirs = Directory.GetDirectories(defaultfolder.ToString(), "*.", SearchOption.AllDirectories);
+                string[] listofdirs = Directory.GetDirectories(path, "*.", SearchOption.AllDirectories);
                 isempty = false;
 
             }

@@ -497,6 +497,7 @@ namespace IXVETRA
                                 {
                                     if (traces)
                                         et.Trace(indent, "ShowVaultBtn_Click encoundered an Win32Exception", x.Message.ToString());
+                                    MessageBox.Show(opendoc + "\n\n" + x.Message.ToString(), "The unlocked file could not be opened", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                 }
                                 catch (ArgumentException x)
                                 {

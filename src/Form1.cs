@@ -201,6 +201,7 @@ namespace IXVETRA {
 
             AboutBox ab = new AboutBox();                                         //new form to add product info
             ab.ShowDialog();
+            ab.Dispose();
 
             // startup file watcher on desired folder
             defaultfolder.Remove(0, defaultfolder.Length);
@@ -275,8 +276,8 @@ namespace IXVETRA {
             #endregion
 
             // Check if registry key exists to see if prog has been run before and settings saved.  If not, call Configuration Dialog / setup
-            RegistryKey HSDVtestRegKey = Registry.CurrentUser;
-            if( HSDVtestRegKey.OpenSubKey(@"Software\IXVETRA3.0", true) == null ) {
+            RegistryKey HSDVtestRegKey = Registry.CurrentUser.OpenSubKey(@"Software\IXVETRA3.0", true);
+            if( HSDVtestRegKey == null ) {
                 AtRiskTimer.Enabled = false;
                 PasswordTimer.Enabled = false;
                 if( traces )
@@ -286,6 +287,7 @@ namespace IXVETRA {
                 // ----------------------------------------------------------------
                 Configuration cd = new Configuration(traces, debugflag, Path.Combine(root, "My Vault", "My WatchFolder"));
                 load_response = cd.ShowDialog();
+                cd.Dispose();
                 if( load_response == DialogResult.OK ) {
                     if( traces )
                         et.Trace(indent, "return from settings dialog call", "OK");
@@ -306,6 +308,7 @@ namespace IXVETRA {
                 }
             }
             else {
+                HSDVtestRegKey.Close();
                 // load the registry settings software keys
                 LoadRegSettings();
 

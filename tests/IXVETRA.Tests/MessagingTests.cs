@@ -118,6 +118,7 @@ namespace IXVETRA.Tests
                 Child.Run("MessagingTests.SendFile", alice, mail.Env);
                 Child.Run("MessagingTests.ReceiveFile", bob, mail.Env);
                 Child.Run("MessagingTests.SendFileUnsent", alice, mail.Env);
+                Child.Run("MessagingTests.ReceiveDamaged", Child.NewHome());
                 Assert.Equal(Encoding.UTF8.GetBytes("quarterly numbers"),
                     File.ReadAllBytes(Path.Combine(bob, "My Vault", "My WatchFolder", "report.txt")));
             }
@@ -195,6 +196,35 @@ namespace IXVETRA.Tests
                 File.Delete(Flow.Vault(true, "~work", Path.GetFileName(response)));    // left by its first delivery
                 File.Copy(response, Path.Combine(Flow.WatchFolder, Path.GetFileName(response)));
                 Ui.WaitFor(() => ui.Answered, "the .cry2 to be processed", 60);
+            });
+        }
+
+        static void ArrivesDamaged(string name)
+        {
+            File.WriteAllBytes(Path.Combine(Flow.Home, name), new byte[16]);
+            File.Move(Path.Combine(Flow.Home, name), Path.Combine(Flow.WatchFolder, name));
+        }
+
+        static void ReceiveDamaged()
+        {
+            Ui ui = Flow.FirstRun()
+                .EnterPassword("x")
+                .OnMessage("Invalid authentication")
+                .EnterPassword()
+                .OnMessage("Your password has been verified.")
+                .OnMessage("A secured file has been detected")
+                .OnMessage("Could not process the file");
+            ui.Start(main =>
+            {
+                ArrivesDamaged("refused.cry3");
+                Ui.WaitFor(() => !File.Exists(Path.Combine(Flow.WatchFolder, "refused.cry3")), "the refused file to be shredded");
+                Assert.True(((Timer)Ui.Get(main, "AtRiskTimer")).Enabled);
+
+                ArrivesDamaged("damaged.cry3");
+                Ui.WaitFor(() => ui.Answered, "the damaged file to be refused");
+                using (File.Open(Path.Combine(Flow.WatchFolder, "damaged.cry3"), FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+                Assert.False(File.Exists(Path.Combine(Flow.WatchFolder, "damaged")));
+                Assert.False((bool)Ui.Get(main, "TripleDES"));
             });
         }
 

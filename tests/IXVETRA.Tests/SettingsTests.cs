@@ -80,8 +80,17 @@ namespace IXVETRA.Tests
         static void ChangePassword()
         {
             Flow.Put("report.txt", "quarterly numbers");
+            Flow.Put("TripleDES", "a file where the password change puts its folder");
             string edition = null;
             Ui ui = Flow.FirstRun()
+                .EnterPin()
+                .On<Configuration>(f =>
+                {
+                    Ui.Set(f, "passwordTextBox", "NewSecret9");
+                    Ui.Set(f, "confirmPasswordTextBox", "NewSecret9");
+                    Ui.Click(f, "okButton");
+                })
+                .OnMessage("Exception creating TripleDES")
                 .EnterPin()
                 .On<Configuration>(f =>
                 {
@@ -98,6 +107,11 @@ namespace IXVETRA.Tests
             {
                 Ui.Menu(main, "secureItemsAtRiskToolStripMenuItem");
                 Assert.False(File.Exists(Path.Combine(Flow.WatchFolder, "report.txt")));
+
+                Ui.Menu(main, "settingsToolStripMenuItem");
+                Assert.Equal(Flow.Password, Ui.Get(main, "IXVETRAPassword").ToString());
+                Assert.Equal(Flow.Password, Ui.Call(main, "Decode", Registry.CurrentUser.OpenSubKey(@"Software\IXVETRA3.0").GetValue("Password")));
+                File.Delete(Path.Combine(Flow.WatchFolder, "TripleDES"));
 
                 Ui.Menu(main, "settingsToolStripMenuItem");
                 Assert.Equal("Edition: trial (unregistered)", edition);

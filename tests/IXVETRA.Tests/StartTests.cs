@@ -56,6 +56,8 @@ namespace IXVETRA.Tests
 
         static void SecondStart()
         {
+            const string outlook = @"Software\Microsoft\Office\12.0\Outlook\Security\";
+            Registry.CurrentUser.CreateSubKey(outlook).SetValue("Level1Remove", "exe;bat");
             string status = null;
             Ui ui = new Ui()
                 .On<AboutBox>(f => Ui.Click(f, "okButton"))
@@ -66,6 +68,7 @@ namespace IXVETRA.Tests
                 Assert.Equal(Flow.Pin, Ui.Get(main, "PinCode"));
                 Assert.Equal(85, main.Top);
                 Assert.Equal(120, main.Left);
+                Assert.Equal("exe;bat;cry;cry2;cry3;", Registry.CurrentUser.OpenSubKey(outlook).GetValue("Level1Remove"));
             });
         }
 

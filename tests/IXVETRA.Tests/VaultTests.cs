@@ -26,11 +26,12 @@ namespace IXVETRA.Tests
         {
             PutDocuments();
             Flow.Put(Path.Combine("v1.0", "plan.txt"), "in a folder with a dot");
-            Flow.FirstRun().Start(main =>
+            Flow.Put("notes.q", "a custom type");
+            Flow.FirstRun(f => Ui.Set(f, "customStringsTextBox", ".Q")).Start(main =>
             {
-                Assert.Equal("3 files at risk, click to lock them.", Flow.OpenMenu(main));
+                Assert.Equal("4 files at risk, click to lock them.", Flow.OpenMenu(main));
                 File.Delete(Path.Combine(Flow.WatchFolder, "report.txt"));
-                Assert.Equal("2 files at risk, click to lock them.", Flow.OpenMenu(main));
+                Assert.Equal("3 files at risk, click to lock them.", Flow.OpenMenu(main));
             });
         }
 
@@ -51,7 +52,10 @@ namespace IXVETRA.Tests
                 .EnterPassword("Wrong1234")
                 .OnMessage("Invalid or incorrect password")
                 .On<HintRecovery>(f => { Ui.Set(f, "answer1TextBox", Flow.HintAnswer); Ui.Click(f, "okButton"); })
-                .OnMessage("Here is your password");
+                .OnMessage("Here is your password")
+                .OnMessage("The unlocked file could not be opened")
+                .EnterPin()
+                .On<ShowVault>(f => Flow.Choose(f, "vaultListBox", "report_txt.cry", "closeButton"));
             ui.Start(main =>
             {
                 using (File.Open(Path.Combine(Flow.WatchFolder, "report.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
@@ -67,6 +71,9 @@ namespace IXVETRA.Tests
 
                 Ui.Menu(main, "lockedToolStripMenuItem");
                 Assert.Equal("an underscore", File.ReadAllText(Path.Combine(Flow.WatchFolder, "my_notes.txt")));
+
+                Directory.Delete(Flow.WatchFolder, true);
+                Ui.Menu(main, "lockedToolStripMenuItem");
             });
         }
 
