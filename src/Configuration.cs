@@ -524,6 +524,7 @@ namespace IXVETRA
             if (traces) et.Trace("Configuration", "opening product key registration");
             Registration registerform = new Registration(true, traces);
             DialogResult result = registerform.ShowDialog(this);
+            registerform.Dispose();
             if (traces) et.Trace(indent, "Configuration: product key registration answered", result.ToString());
         }
 
@@ -631,9 +632,10 @@ namespace IXVETRA
                 policy.Append(box.Checked ? '1' : '0');
             string cc = this.ccTextBox.Text.Trim();
 
+            RegistryKey subkey = null;
             try
             {
-                RegistryKey subkey = Registry.CurrentUser.CreateSubKey(RegistryPath);
+                subkey = Registry.CurrentUser.CreateSubKey(RegistryPath);
 
                 subkey.SetValue("PIN", Encode(pin));
                 if (this.firstSetup)
@@ -686,6 +688,7 @@ namespace IXVETRA
             catch (Exception ex)
             {
                 if (traces) et.Trace(indent, "Configuration: settings could not be saved", ex.Message, ExternalTrace.ERROR);
+                if (subkey != null) subkey.Close();
                 MessageBox.Show("The settings could not be saved: " + ex.Message, "Settings not saved",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;

@@ -240,11 +240,11 @@ namespace IXVETRA
                     fromFound = true;
                     continue;
                 }
-                body.Append(line);
+                body.Append(line.TrimEnd('='));
             }
 
-            // quoted-printable leftovers: "=3D" for '=', '=' soft line breaks.  Base64 holds '=' only
-            // as trailing padding, so every '=' is dropped and the padding is restored.
+            // quoted-printable leftovers: '=' soft line breaks (dropped above, line by line), "=3D" for '='.
+            // Base64 holds '=' only as trailing padding, so every '=' is dropped and the padding is restored.
             string b64 = body.ToString().Replace("=3D", "").Replace("=3d", "").Replace("=", "");
             StringBuilder clean = new StringBuilder(b64.Length + 3);
             foreach (char ch in b64)

@@ -160,6 +160,7 @@ namespace IXVETRA
             KeyRing keyring = new KeyRing();
             keyring.ShowDialog();
             string chosen = keyring.UserInput;
+            keyring.Dispose();
             if (string.IsNullOrEmpty(chosen))
             {
                 if (traces) et.Trace(indent, "SendMsg", "no contact chosen");

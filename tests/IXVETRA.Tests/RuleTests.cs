@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
 using Xunit;
 
@@ -28,6 +29,14 @@ namespace IXVETRA.Tests
             Assert.Throws<CryptographicException>(() => Decrypt(secret, "0000111122223333"));
             Assert.Null(Decrypt(null, "F0F1F2F3F4F5F6F7"));
             Assert.Null(Decrypt("", "F0F1F2F3F4F5F6F7"));
+        }
+
+        [Fact]
+        public void APastedMessageKeepsTheCipherTextAcrossAQuotedPrintableSoftBreak()
+        {
+            object[] args = { "-----BEGIN IXVETRA SECURE MESSAGE-----\nFrom: a@example.org\nAB=\n3DCD=3D\n-----END IXVETRA SECURE MESSAGE-----", null, null };
+            Assert.True((bool)typeof(DecryptMsg).GetMethod("ParseBlock", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args));
+            Assert.Equal("AB3DCD==", args[2]);
         }
 
         [Theory]
